@@ -1,0 +1,12 @@
+namespace KopioRapido.Plugins.Api;
+
+/// <summary>
+/// The @plugin-releases registry file (plugin-releases.json).
+/// </summary>
+public class PluginRegistry
+{
+    /// <summary>
+    /// Map of plugin name → registry entry.
+    /// </summary>
+    public Dictionary<string, PluginRegistryEntry> Plugins { get; init; } = new();
+}

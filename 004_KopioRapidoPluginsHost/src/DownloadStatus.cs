@@ -1,0 +1,8 @@
+namespace KopioRapido.Plugins.Host;
+
+public enum DownloadStatus
+{
+    Success,
+    ChecksumMismatch,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace KopioRapido.Plugins.Host;
+
+public enum InstallStatus
+{
+    Success,
+    Failed
+}

@@ -1,0 +1,9 @@
+namespace KopioRapido.Plugins.Host;
+
+public enum LoadStatus
+{
+    Success,
+    AlreadyLoaded,
+    Disabled,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace KopioRapido.Plugins.Host;
+
+public enum ReloadStatus
+{
+    SilentReload,
+    FullReload,
+    Failed
+}

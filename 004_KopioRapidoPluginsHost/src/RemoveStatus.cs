@@ -1,0 +1,7 @@
+namespace KopioRapido.Plugins.Host;
+
+public enum RemoveStatus
+{
+    Success,
+    Failed
+}

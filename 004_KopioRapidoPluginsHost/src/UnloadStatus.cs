@@ -1,0 +1,7 @@
+namespace KopioRapido.Plugins.Host;
+
+public enum UnloadStatus
+{
+    Success,
+    Failed
+}
