@@ -31,4 +31,9 @@ public interface IKopioRapidoPlugin
     /// Release resources, close handles, etc.
     /// </summary>
     Task Dispose();
+
+    /// <summary>
+    /// Called by the host when the plugin's files change, so it can refresh in place.
+    /// </summary>
+    Task OnReload() => Task.CompletedTask;
 }

@@ -176,7 +176,7 @@ public class PluginManager : IDisposable
 
     public async Task<RegistryUpdateResult> UpdatePluginAsync(string pluginName, string installedVersion)
     {
-        var check = await _registryClient.CheckForUpdateAsync(pluginName, installedVersion);
+        var check = await _registryClient.CheckForUpdateAsync(pluginName, installedVersion, null);
         if (!check.HasUpdate)
         {
             return RegistryUpdateResult.UpToDate();

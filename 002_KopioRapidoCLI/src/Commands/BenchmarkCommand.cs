@@ -62,7 +62,7 @@ public class BenchmarkCommand : Command<BenchmarkSettings>
             else
             {
                 var service = _services.GetRequiredService<BenchmarkService>();
-                var results = service.RunBenchmarkSuiteAsync(workDir, progressCallback: msg => log($"  {msg}")).GetAwaiter().GetResult();
+                var results = service.RunBenchmarkSuiteAsync(workDir, statusCallback: msg => log($"  {msg}")).GetAwaiter().GetResult();
 
                 if (settings.Json)
                 {

@@ -165,8 +165,8 @@ public class PluginDevCommand : PluginBaseCommand<PluginDevSettings>
             var result = PluginManager.ReloadPlugin(settings.Name);
             if (result.IsSuccess)
             {
-                // Any status other than Silent is reported as a full reload.
-                var method = result.Status == ReloadStatus.Silent ? "[green]Silent reload[/]" : "[green]Full reload[/]";
+                // Any status other than SilentReload is reported as a full reload.
+                var method = result.Status == ReloadStatus.SilentReload ? "[green]Silent reload[/]" : "[green]Full reload[/]";
                 AnsiConsole.MarkupLine($"  {method}");
             }
             else
@@ -587,7 +587,7 @@ public class PluginStatusCommand : PluginBaseCommand<PluginStatusSettings>
         var updates = await PluginManager.CheckAllUpdatesAsync();
         if (updates.TryGetValue(plugin.Name, out var update))
         {
-            if (update.Status == UpdateStatus.NewVersionAvailable)
+            if (update.Status == UpdateStatus.Available)
             {
                 AnsiConsole.MarkupLine($"[yellow]Update available: {update.AvailableVersion}[/]");
             }

@@ -40,9 +40,9 @@ public class PluginUpdateCommand : PluginBaseCommand<PluginUpdateSettings>
             AnsiConsole.MarkupLine("[blue]Checking for plugin updates...[/]");
 
             var updates = await PluginManager.CheckAllUpdatesAsync();
-            // If no entry reports UpdateAvailable, nothing is changed and the command ends with
+            // If no entry reports Available, nothing is changed and the command ends with
             // success.
-            if (!updates.Any(u => u.Value.Status == UpdateStatus.UpdateAvailable))
+            if (!updates.Any(u => u.Value.Status == UpdateStatus.Available))
             {
                 AnsiConsole.MarkupLine("[green]✓ All plugins are up to date.[/]");
                 return 0;
@@ -51,7 +51,7 @@ public class PluginUpdateCommand : PluginBaseCommand<PluginUpdateSettings>
             foreach (var (name, result) in updates)
             {
                 // Entries with any other status are skipped without output.
-                if (result.Status == UpdateStatus.UpdateAvailable)
+                if (result.Status == UpdateStatus.Available)
                 {
                     AnsiConsole.MarkupLine($"[blue]Updating plugin '{name}' {result.CurrentVersion} -> {result.AvailableVersion}...[/]");
                     var plugin = installedPlugins.FirstOrDefault(p => p.Name == name);

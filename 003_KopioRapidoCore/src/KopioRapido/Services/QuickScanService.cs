@@ -1,0 +1,5 @@
+namespace KopioRapido.Services;
+
+public class QuickScanService : IQuickScanService
+{
+}

@@ -1,0 +1,12 @@
+namespace KopioRapido.Models;
+
+/// <summary>
+/// Severity of an operation log line written through ILoggingService.
+/// </summary>
+public enum LogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error
+}
