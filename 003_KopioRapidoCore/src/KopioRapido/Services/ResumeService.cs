@@ -53,19 +53,17 @@ public class ResumeService : IResumeService
             });
 
             var saved = _saved.GetOrAdd(operation.Id, _ => new HashSet<string>());
-            foreach (var file in files)
+            var added = files.Where(f => saved.Add(f.RelativePath)).Select(f => new CompletedFileEntity
             {
-                if (!saved.Add(file.RelativePath)) continue;
-                if (await _completedFiles.ContainsAsync(operation.Id, file.RelativePath)) continue;
-                await _completedFiles.InsertAsync(new CompletedFileEntity
-                {
-                    OperationId = operation.Id,
-                    RelativePath = file.RelativePath,
-                    FileSize = file.FileSize,
-                    LastModified = file.LastModified,
-                    CompletedAt = file.CompletedAt
-                });
-            }
+                OperationId = operation.Id,
+                RelativePath = f.RelativePath,
+                FileSize = f.FileSize,
+                LastModified = f.LastModified,
+                CompletedAt = f.CompletedAt
+            }).ToList();
+            // One transaction for the batch; the unique index on (OperationId, RelativePath) makes
+            // OR IGNORE skip rows a previous run already wrote.
+            if (added.Count > 0) await _completedFiles.Connection.InsertAllAsync(added, "OR IGNORE");
         }
         finally
         {
