@@ -26,14 +26,8 @@ public sealed class Engine : IDisposable
 
     public string PathOf(string relative) => Path.Combine(Root, relative);
 
-    public string Write(string relative, string content, DateTime? lastWriteUtc = null)
-    {
-        var path = PathOf(relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, content);
-        File.SetLastWriteTimeUtc(path, lastWriteUtc ?? new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc));
-        return path;
-    }
+    public string Write(string relative, string content, DateTime? lastWriteUtc = null) =>
+        Kp.WriteFile(PathOf(relative), content, lastWriteUtc);
 
     public string WriteBytes(string relative, int length, int seed)
     {

@@ -59,9 +59,11 @@ public sealed class Kp : IDisposable
     }
 
     /// <summary>Writes a file under the root, creating its folders, with a fixed last-write time.</summary>
-    public string Write(string relative, string content, DateTime? lastWriteUtc = null)
+    public string Write(string relative, string content, DateTime? lastWriteUtc = null) =>
+        WriteFile(PathOf(relative), content, lastWriteUtc);
+
+    public static string WriteFile(string path, string content, DateTime? lastWriteUtc = null)
     {
-        var path = PathOf(relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, content);
         File.SetLastWriteTimeUtc(path, lastWriteUtc ?? new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc));
