@@ -3,8 +3,9 @@
  * run builds its list of files (through IFileComparisonHelper for the sync types), checks the free
  * space at the destination, then copies with the strategy's path: delta sync of a large file that
  * already exists, a copy-on-write clone, a memory-mapped copy, the platform's native copy call or
- * plain streams. State is saved through IResumeService at the start, every few files and at the
- * end, so a failed, cancelled or killed operation can be resumed by its Id.
+ * plain streams. State is saved through IResumeService at the start, once planned, every few
+ * files or every second, and at the end, so a failed, cancelled or killed operation can be
+ * resumed by its Id.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -23,7 +24,9 @@ public class FileCopyEngine : ICopyEngine
     /// <summary>An existing destination file at least this large is delta-synced.</summary>
     public const long DeltaSyncMinBytes = 1024 * 1024;
     private const int DeltaBlockSize = 64 * 1024;
+    /// <summary>State is saved after this many files, or once this much time has passed.</summary>
     private const int StateSaveInterval = 100;
+    private static readonly TimeSpan StateSaveMaxAge = TimeSpan.FromSeconds(1);
 
     private readonly ILoggingService _logging;
     private readonly IProgressTrackerService _progressTracker;
@@ -153,6 +156,7 @@ public class FileCopyEngine : ICopyEngine
             op.TotalFiles = plan.Copies.Count;
             op.TotalBytes = plan.Copies.Sum(w => w.Size);
             var pending = plan.Copies.Where(w => !done.Contains(w.RelativePath)).ToList();
+            await _resumeService.SaveOperationStateAsync(op);
 
             if (op.OperationType == CopyOperationType.Move
                 && _storageProfiler.ArePathsOnSameVolume(op.SourcePath, ExistingAncestor(op.DestinationPath)))
@@ -306,6 +310,7 @@ public class FileCopyEngine : ICopyEngine
     {
         var failures = new ConcurrentQueue<string>();
         var completed = 0;
+        var lastSave = Stopwatch.StartNew();
         var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, strategy.MaxConcurrentFiles), CancellationToken = ct };
         await Parallel.ForEachAsync(pending, options, async (work, token) =>
         {
@@ -320,8 +325,11 @@ public class FileCopyEngine : ICopyEngine
                 return;
             }
             await RecordCompletedAsync(op, work, null);
-            if (Interlocked.Increment(ref completed) % StateSaveInterval == 0)
+            if (Interlocked.Increment(ref completed) % StateSaveInterval == 0 || lastSave.Elapsed > StateSaveMaxAge)
+            {
+                lastSave.Restart();
                 await _resumeService.SaveOperationStateAsync(op);
+            }
         });
         return failures.ToList();
     }

@@ -167,11 +167,10 @@ public class CopyEngineTests
         using var e = new Engine();
         for (var i = 0; i < 20; i++) e.Write($"src/f{i:D2}.txt", $"file {i}");
         var engine = e.Get<ICopyEngine>();
-        using var cts = new CancellationTokenSource();
         var copied = 0;
-        var progress = new InlineProgress(p => { if (p.FileName.Length > 0 && ++copied == 5) cts.Cancel(); });
+        var progress = new InlineProgress(p => { if (p.FileName.Length > 0 && ++copied == 5) engine.CancelOperation(p.OperationId); });
 
-        var first = await engine.CopyAsync(e.PathOf("src"), e.PathOf("dst"), progress, cts.Token, TransferStrategy.Sequential("test"));
+        var first = await engine.CopyAsync(e.PathOf("src"), e.PathOf("dst"), progress, default, TransferStrategy.Sequential("test"));
         Assert.Equal(CopyStatus.Cancelled, first.Status);
         var done = first.CompletedFiles.Select(f => f.RelativePath).ToList();
         Assert.InRange(done.Count, 4, 5);
