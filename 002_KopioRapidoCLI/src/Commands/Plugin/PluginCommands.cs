@@ -130,9 +130,7 @@ public class PluginDevCommand : PluginBaseCommand<PluginDevSettings>
 
         // Dev mode only watches the per-user plugins folder, so a template created elsewhere with
         // "new" must be moved or installed there first.
-        var pluginPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-            ".config", "kopiorapido", "plugins", settings.Name);
+        var pluginPath = Path.Combine(PluginManager.PluginsDirectory, settings.Name);
 
         if (!Directory.Exists(pluginPath))
         {
