@@ -5,7 +5,6 @@ namespace KopioRapido.Models;
 /// </summary>
 public enum LogLevel
 {
-    Debug,
     Info,
     Warning,
     Error

@@ -55,7 +55,6 @@ public sealed class LoggingService : ILoggingService, IDisposable
         }
         var serilogLevel = level switch
         {
-            LogLevel.Debug => LogEventLevel.Debug,
             LogLevel.Warning => LogEventLevel.Warning,
             LogLevel.Error => LogEventLevel.Error,
             _ => LogEventLevel.Information
