@@ -390,16 +390,7 @@ public class FileCopyEngine : ICopyEngine
         }
         File.SetLastWriteTimeUtc(work.Destination, File.GetLastWriteTimeUtc(work.Source));
 
-        progress?.Report(new FileTransferProgress
-        {
-            OperationId = op.Id,
-            FileName = Path.GetFileName(work.Destination),
-            SourcePath = work.Source,
-            DestinationPath = work.Destination,
-            FileSize = work.Size,
-            BytesTransferred = work.Size,
-            IsNativeAPIUsed = nativeUsed
-        });
+        ReportFile(progress, op, work, nativeUsed);
 
         if (strategy.VerifyAfterCopy)
         {
@@ -424,6 +415,12 @@ public class FileCopyEngine : ICopyEngine
                 CompletedAt = DateTime.UtcNow
             });
         }
+        ReportFile(progress, op, work, nativeUsed: false);
+        _progressTracker.UpdateOverallProgress(op.Id, op.BytesTransferred, op.FilesTransferred);
+        await _indexer.UpdateIndexAsync(work.Destination, work.Size, lastWrite);
+    }
+
+    private static void ReportFile(IProgress<FileTransferProgress>? progress, CopyOperation op, FileWork work, bool nativeUsed) =>
         progress?.Report(new FileTransferProgress
         {
             OperationId = op.Id,
@@ -431,11 +428,9 @@ public class FileCopyEngine : ICopyEngine
             SourcePath = work.Source,
             DestinationPath = work.Destination,
             FileSize = work.Size,
-            BytesTransferred = work.Size
+            BytesTransferred = work.Size,
+            IsNativeAPIUsed = nativeUsed
         });
-        _progressTracker.UpdateOverallProgress(op.Id, op.BytesTransferred, op.FilesTransferred);
-        await _indexer.UpdateIndexAsync(work.Destination, work.Size, lastWrite);
-    }
 
     private void DeleteExtras(CopyOperation op, WorkPlan plan)
     {

@@ -24,13 +24,14 @@ public class StorageProfiler : IStorageProfiler
             IsNetwork = drive?.DriveType == DriveType.Network,
             IsRemovable = drive?.DriveType == DriveType.Removable,
             AvailableBytes = EdgeCaseHelper.GetAvailableSpace(fullPath),
-            Capabilities = GetVolumeCapabilities(fullPath)
+            Capabilities = CapabilitiesOf(drive)
         });
     }
 
-    public VolumeCapabilities GetVolumeCapabilities(string path)
+    public VolumeCapabilities GetVolumeCapabilities(string path) => CapabilitiesOf(FindDrive(Path.GetFullPath(path)));
+
+    private static VolumeCapabilities CapabilitiesOf(DriveInfo? drive)
     {
-        var drive = FindDrive(Path.GetFullPath(path));
         var format = drive != null ? FormatOf(drive).ToLowerInvariant() : string.Empty;
         return new VolumeCapabilities
         {

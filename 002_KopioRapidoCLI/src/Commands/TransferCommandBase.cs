@@ -117,7 +117,7 @@ public class TransferCommandBase
             logging.SetConsoleLoggingEnabled(verbose && !json);
             var operation = await RunAsync(source, destination, operationType, filter, chosen, fileProfile.TotalBytes, verbose, json, plain, console, cancellationToken);
 
-            if (export != null && operation.EndTime.HasValue)
+            if (export != null)
             {
                 await Services.GetRequiredService<PerformanceReportExporter>().ExportToFileAsync(operation, export);
                 console.MarkupLine($"Report written to {Markup.Escape(Path.GetFullPath(export))}");
