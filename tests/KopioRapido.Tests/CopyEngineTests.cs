@@ -187,6 +187,26 @@ public class CopyEngineTests
     }
 
     [Fact]
+    public async Task ResumedMirrorKeepsItsFilter()
+    {
+        using var e = new Engine();
+        for (var i = 0; i < 10; i++) { e.Write($"src/f{i}.txt", $"file {i}"); e.Write($"src/f{i}.log", "log"); }
+        e.Write("dst/own.log", "mine");
+        var engine = e.Get<ICopyEngine>();
+        var copied = 0;
+        var progress = new InlineProgress(p => { if (p.FileName.Length > 0 && ++copied == 3) engine.CancelOperation(p.OperationId); });
+        var filter = new TransferFilter { ExcludePatterns = new[] { "*.log" } };
+
+        var first = await engine.MirrorAsync(e.PathOf("src"), e.PathOf("dst"), progress, default, TransferStrategy.Sequential("test"), filter);
+        Assert.Equal(CopyStatus.Cancelled, first.Status);
+        var resumed = await engine.ResumeAsync(first.Id);
+
+        Assert.Equal(CopyStatus.Completed, resumed.Status);
+        Assert.Equal(Enumerable.Range(0, 10).Select(i => $"f{i}.txt").Append("own.log").Order(),
+            Directory.GetFiles(e.PathOf("dst")).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
     public async Task DeltaSyncCompletesHalfWrittenFile()
     {
         using var e = new Engine();

@@ -119,6 +119,19 @@ public class TransferCommandTests
     }
 
     [Fact]
+    public void SingleFileAnalyzeSaysWhatTheRunDoes()
+    {
+        using var kp = new Kp();
+        kp.Write("f.txt", "same");
+        kp.Write("dir/f.txt", "same");
+        Assert.Contains("Would skip:   1 file(s)", kp.Run("sync", "f.txt", "dir", "--analyze", "--plain").Output);
+        Assert.Contains("Would copy:   1 file(s)", kp.Run("copy", "f.txt", "dir", "--analyze", "--plain").Output);
+        kp.Write("dir/f.txt", "newer", New);
+        Assert.Contains("(1 back to the source)", kp.Run("bidirectional-sync", "f.txt", "dir", "--analyze", "--plain").Output);
+        Assert.Equal("same", File.ReadAllText(kp.PathOf("f.txt")));
+    }
+
+    [Fact]
     public void ExportWritesJsonAndCsvReports()
     {
         using var kp = new Kp();

@@ -46,7 +46,8 @@ namespace KopioRapido.Core.Core
                 ("Operations", ("FilesVerified", "INTEGER DEFAULT 0")),
                 ("Operations", ("InstantVerifiedFileCount", "INTEGER DEFAULT 0")),
                 ("Operations", ("NativeApiFileCount", "INTEGER DEFAULT 0")),
-                ("Operations", ("InstantCopyFileCount", "INTEGER DEFAULT 0"))
+                ("Operations", ("InstantCopyFileCount", "INTEGER DEFAULT 0")),
+                ("Operations", ("FilterJson", "TEXT"))
             };
 
             // Each column is added separately, so one failure does not stop the others.

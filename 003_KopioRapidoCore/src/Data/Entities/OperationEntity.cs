@@ -44,5 +44,7 @@ namespace KopioRapido.Core.Data.Entities
         public int InstantVerifiedFileCount { get; set; }
         public int NativeApiFileCount { get; set; }
         public int InstantCopyFileCount { get; set; }
+        /// <summary>The operation's TransferFilter as JSON, so a resumed run selects the same files.</summary>
+        public string? FilterJson { get; set; }
     }
 }

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
+using System.Text.Json;
 using KopioRapido.Core.Data.Entities;
 using KopioRapido.Core.Data.Repositories;
+using KopioRapido.Core.Models;
 using KopioRapido.Models;
 
 namespace KopioRapido.Services;
@@ -49,7 +51,8 @@ public class ResumeService : IResumeService
                 FilesSkipped = operation.FilesSkipped,
                 FilesVerified = operation.FilesVerified,
                 NativeApiFileCount = operation.NativeApiFileCount,
-                InstantCopyFileCount = operation.InstantCopyFileCount
+                InstantCopyFileCount = operation.InstantCopyFileCount,
+                FilterJson = JsonSerializer.Serialize(operation.Filter)
             });
 
             var saved = _saved.GetOrAdd(operation.Id, _ => new HashSet<string>());
@@ -97,6 +100,7 @@ public class ResumeService : IResumeService
             FilesVerified = entity.FilesVerified,
             NativeApiFileCount = entity.NativeApiFileCount,
             InstantCopyFileCount = entity.InstantCopyFileCount,
+            Filter = entity.FilterJson == null ? null : JsonSerializer.Deserialize<TransferFilter>(entity.FilterJson),
             CompletedFiles = files.Select(f => new CompletedFileInfo
             {
                 RelativePath = f.RelativePath,
