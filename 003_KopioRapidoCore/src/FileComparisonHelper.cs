@@ -86,6 +86,24 @@ public class FileComparisonHelper : IFileComparisonHelper
         return plan;
     }
 
+    /// <summary>
+    /// The work on a single source file and its target: skipped when the filter leaves it out or,
+    /// for the sync types, when the target is identical; copied back when two-way sync finds the
+    /// target newer; else copied.
+    /// </summary>
+    public static SyncPlan BuildSingleFilePlan(string sourceFile, string targetFile, CopyOperationType operationType, TransferFilter filter)
+    {
+        var file = new FileInfo(sourceFile);
+        var target = new FileInfo(targetFile);
+        if (!filter.ShouldInclude(file.Name, file.Name, file.Length)
+            || (operationType is CopyOperationType.Sync or CopyOperationType.Mirror or CopyOperationType.BiDirectionalSync
+                && target.Exists && target.Length == file.Length && target.LastWriteTimeUtc == file.LastWriteTimeUtc))
+            return new SyncPlan { FilesSkipped = 1, BytesSkipped = file.Length };
+        if (operationType == CopyOperationType.BiDirectionalSync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc)
+            return new SyncPlan { FilesToCopyBack = { file.Name }, BytesToCopy = target.Length };
+        return new SyncPlan { FilesToCopy = { file.Name }, BytesToCopy = file.Length };
+    }
+
     private static Dictionary<string, FileInfo> Scan(string root, TransferFilter? filter, CancellationToken ct)
     {
         var files = new Dictionary<string, FileInfo>(StringComparer.Ordinal);

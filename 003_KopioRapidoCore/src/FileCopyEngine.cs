@@ -209,18 +209,14 @@ public class FileCopyEngine : ICopyEngine
         var filter = op.Filter!;
         if (File.Exists(op.SourcePath))
         {
-            var file = new FileInfo(op.SourcePath);
-            var destination = Directory.Exists(op.DestinationPath) ? Path.Combine(op.DestinationPath, file.Name) : op.DestinationPath;
-            var target = new FileInfo(destination);
-            if (!filter.ShouldInclude(file.Name, file.Name, file.Length))
-                op.FilesSkipped++;
-            else if (op.OperationType is CopyOperationType.Sync or CopyOperationType.Mirror or CopyOperationType.BiDirectionalSync
-                     && target.Exists && target.Length == file.Length && target.LastWriteTimeUtc == file.LastWriteTimeUtc)
-                op.FilesSkipped++;
-            else if (op.OperationType == CopyOperationType.BiDirectionalSync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc)
-                plan.Copies.Add(new FileWork(destination, op.SourcePath, file.Name, target.Length));
-            else
-                plan.Copies.Add(new FileWork(op.SourcePath, destination, file.Name, file.Length));
+            var name = Path.GetFileName(op.SourcePath);
+            var destination = Directory.Exists(op.DestinationPath) ? Path.Combine(op.DestinationPath, name) : op.DestinationPath;
+            var single = FileComparisonHelper.BuildSingleFilePlan(op.SourcePath, destination, op.OperationType, filter);
+            op.FilesSkipped += single.FilesSkipped;
+            if (single.FilesToCopyBack.Count > 0)
+                plan.Copies.Add(new FileWork(destination, op.SourcePath, name, single.BytesToCopy));
+            else if (single.FilesToCopy.Count > 0)
+                plan.Copies.Add(new FileWork(op.SourcePath, destination, name, single.BytesToCopy));
             return plan;
         }
 

@@ -171,17 +171,8 @@ public class TransferCommandBase
         SyncPlan plan;
         if (File.Exists(source))
         {
-            // The same choice FileCopyEngine makes for a single file.
-            var file = new FileInfo(source);
-            var target = new FileInfo(Directory.Exists(destination) ? Path.Combine(destination, file.Name) : destination);
-            if (!filter.ShouldInclude(file.Name, file.Name, file.Length)
-                || (operationType is CopyOperationType.Sync or CopyOperationType.Mirror or CopyOperationType.BiDirectionalSync
-                    && target.Exists && target.Length == file.Length && target.LastWriteTimeUtc == file.LastWriteTimeUtc))
-                plan = new SyncPlan { FilesSkipped = 1, BytesSkipped = file.Length };
-            else if (operationType == CopyOperationType.BiDirectionalSync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc)
-                plan = new SyncPlan { FilesToCopyBack = { file.Name }, BytesToCopy = target.Length };
-            else
-                plan = new SyncPlan { FilesToCopy = { file.Name }, BytesToCopy = file.Length };
+            var target = Directory.Exists(destination) ? Path.Combine(destination, Path.GetFileName(source)) : destination;
+            plan = FileComparisonHelper.BuildSingleFilePlan(source, target, operationType, filter);
         }
         else
         {
