@@ -88,8 +88,8 @@ public class FileComparisonHelper : IFileComparisonHelper
 
     /// <summary>
     /// The work on a single source file and its target: skipped when the filter leaves it out or,
-    /// for the sync types, when the target is identical; copied back when two-way sync finds the
-    /// target newer; else copied.
+    /// for the sync types, when the target is identical, or for one-way sync newer; copied back when
+    /// two-way sync finds the target newer; else copied.
     /// </summary>
     public static SyncPlan BuildSingleFilePlan(string sourceFile, string targetFile, CopyOperationType operationType, TransferFilter filter)
     {
@@ -97,7 +97,8 @@ public class FileComparisonHelper : IFileComparisonHelper
         var target = new FileInfo(targetFile);
         if (!filter.ShouldInclude(file.Name, file.Name, file.Length)
             || (operationType is CopyOperationType.Sync or CopyOperationType.Mirror or CopyOperationType.BiDirectionalSync
-                && target.Exists && target.Length == file.Length && target.LastWriteTimeUtc == file.LastWriteTimeUtc))
+                && target.Exists && target.Length == file.Length && target.LastWriteTimeUtc == file.LastWriteTimeUtc)
+            || (operationType == CopyOperationType.Sync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc))
             return new SyncPlan { FilesSkipped = 1, BytesSkipped = file.Length };
         if (operationType == CopyOperationType.BiDirectionalSync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc)
             return new SyncPlan { FilesToCopyBack = { file.Name }, BytesToCopy = target.Length };

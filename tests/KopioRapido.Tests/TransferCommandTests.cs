@@ -127,6 +127,9 @@ public class TransferCommandTests
         Assert.Contains("Would skip:   1 file(s)", kp.Run("sync", "f.txt", "dir", "--analyze", "--plain").Output);
         Assert.Contains("Would copy:   1 file(s)", kp.Run("copy", "f.txt", "dir", "--analyze", "--plain").Output);
         kp.Write("dir/f.txt", "newer", New);
+        Assert.Contains("Would skip:   1 file(s)", kp.Run("sync", "f.txt", "dir", "--analyze", "--plain").Output);
+        Assert.Equal(0, kp.Run("sync", "f.txt", "dir", "--plain").ExitCode);
+        Assert.Equal("newer", File.ReadAllText(kp.PathOf("dir/f.txt")));
         Assert.Contains("(1 back to the source)", kp.Run("bidirectional-sync", "f.txt", "dir", "--analyze", "--plain").Output);
         Assert.Equal("same", File.ReadAllText(kp.PathOf("f.txt")));
     }
