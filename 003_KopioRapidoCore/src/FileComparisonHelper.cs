@@ -18,17 +18,7 @@ public class FileComparisonHelper : IFileComparisonHelper
             var destination = Scan(destinationPath, filter, cancellationToken);
 
             foreach (var (rel, src) in source)
-            {
-                result.SourceSizes[rel] = src.Length;
-                if (!destination.TryGetValue(rel, out var dst))
-                    result.SourceOnly.Add(rel);
-                else if (src.Length == dst.Length && src.LastWriteTimeUtc == dst.LastWriteTimeUtc)
-                    result.Identical.Add(rel);
-                else if (dst.LastWriteTimeUtc > src.LastWriteTimeUtc)
-                    result.DestinationNewer.Add(rel);
-                else
-                    result.SourceNewer.Add(rel);
-            }
+                Compare(result, rel, src, destination.GetValueOrDefault(rel));
 
             foreach (var (rel, dst) in destination)
             {
@@ -87,22 +77,33 @@ public class FileComparisonHelper : IFileComparisonHelper
     }
 
     /// <summary>
-    /// The work on a single source file and its target: skipped when the filter leaves it out or,
-    /// for the sync types, when the target is identical, or for one-way sync newer; copied back when
-    /// two-way sync finds the target newer; else copied.
+    /// The work on a single source file and its target: skipped when the filter leaves it out, else
+    /// the file is compared with its target and planned by the rules BuildSyncPlan applies to a tree.
     /// </summary>
     public static SyncPlan BuildSingleFilePlan(string sourceFile, string targetFile, CopyOperationType operationType, TransferFilter filter)
     {
         var file = new FileInfo(sourceFile);
-        var target = new FileInfo(targetFile);
-        if (!filter.ShouldInclude(file.Name, file.Name, file.Length)
-            || (operationType is CopyOperationType.Sync or CopyOperationType.Mirror or CopyOperationType.BiDirectionalSync
-                && target.Exists && target.Length == file.Length && target.LastWriteTimeUtc == file.LastWriteTimeUtc)
-            || (operationType == CopyOperationType.Sync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc))
+        if (!filter.ShouldInclude(file.Name, file.Name, file.Length))
             return new SyncPlan { FilesSkipped = 1, BytesSkipped = file.Length };
-        if (operationType == CopyOperationType.BiDirectionalSync && target.Exists && target.LastWriteTimeUtc > file.LastWriteTimeUtc)
-            return new SyncPlan { FilesToCopyBack = { file.Name }, BytesToCopy = target.Length };
-        return new SyncPlan { FilesToCopy = { file.Name }, BytesToCopy = file.Length };
+        var target = new FileInfo(targetFile);
+        var comparison = new FileComparisonResult();
+        Compare(comparison, file.Name, file, target.Exists ? target : null);
+        if (target.Exists) comparison.DestinationSizes[file.Name] = target.Length;
+        return new FileComparisonHelper().BuildSyncPlan(sourceFile, targetFile, comparison, operationType);
+    }
+
+    /// <summary>Sorts a source file by its counterpart at the destination, if any.</summary>
+    private static void Compare(FileComparisonResult result, string rel, FileInfo src, FileInfo? dst)
+    {
+        result.SourceSizes[rel] = src.Length;
+        if (dst == null)
+            result.SourceOnly.Add(rel);
+        else if (src.Length == dst.Length && src.LastWriteTimeUtc == dst.LastWriteTimeUtc)
+            result.Identical.Add(rel);
+        else if (dst.LastWriteTimeUtc > src.LastWriteTimeUtc)
+            result.DestinationNewer.Add(rel);
+        else
+            result.SourceNewer.Add(rel);
     }
 
     private static Dictionary<string, FileInfo> Scan(string root, TransferFilter? filter, CancellationToken ct)
