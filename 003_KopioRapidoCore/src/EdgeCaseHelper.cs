@@ -15,9 +15,16 @@ namespace KopioRapido.Core
     public static class EdgeCaseHelper
     {
         /// <summary>
-        /// Size of the unmanaged buffer passed to statfs; only its first eight bytes are read back.
+        /// Size of the unmanaged buffer passed to statfs; only the eight bytes of f_fsid are read back.
         /// </summary>
         private const int StatfsBufferSize = 4096;
+
+        /// <summary>
+        /// Offset of f_fsid in the 64-bit statfs structure: after seven 8-byte fields on Linux, after
+        /// two 4-byte and five 8-byte fields on macOS.
+        /// </summary>
+        private const int StatfsFsidOffsetLinux = 56;
+        private const int StatfsFsidOffsetMacOS = 48;
 
         /// <summary>
         /// Checks if the given path is a symbolic link.
@@ -106,10 +113,10 @@ namespace KopioRapido.Core
         {
             try
             {
-                // Each path is cut to its root first, so only volume roots are compared, never the
-                // rest of the path.
-                var fullPath1 = Path.GetFullPath(Path.GetPathRoot(path1) ?? path1);
-                var fullPath2 = Path.GetFullPath(Path.GetPathRoot(path2) ?? path2);
+                // Whole paths are compared: on Windows their drive roots, elsewhere the filesystems
+                // that statfs reports for them.
+                var fullPath1 = Path.GetFullPath(path1);
+                var fullPath2 = Path.GetFullPath(path2);
 
                 if (PlatformDetection.IsWindows)
                 {
@@ -140,14 +147,16 @@ namespace KopioRapido.Core
         {
             try
             {
-                // Reads the first 64-bit field of the statfs structure
+                // A path not created yet is looked up through its nearest existing folder.
+                while (!Directory.Exists(path) && !File.Exists(path) && Path.GetDirectoryName(path) is { } parent) path = parent;
+                // Reads the filesystem id (f_fsid) of the statfs structure
                 IntPtr buf = Marshal.AllocHGlobal(StatfsBufferSize);
                 try
                 {
                     // statfs returns 0 on success; any other result skips the read and ends at -1.
                     if (statfs(path, buf) == 0)
                     {
-                        return Marshal.ReadInt64(buf);
+                        return Marshal.ReadInt64(buf, PlatformDetection.IsMacOS ? StatfsFsidOffsetMacOS : StatfsFsidOffsetLinux);
                     }
                 }
                 finally

@@ -240,9 +240,8 @@ namespace KopioRapido.Core
                     AddCompletedFile(operation, rel, fileSize, fileInfo.LastWriteTimeUtc);
                 }
 
-                // Passes the totals summed in the loop above for this directory only, not the
-                // operation-wide counters.
-                _progressTracker.UpdateOverallProgress(operation.Id, totalSize, totalFiles);
+                // Hands the tracker the operation-wide counters, as the single-file path does.
+                _progressTracker.UpdateOverallProgress(operation.Id, operation.BytesTransferred, operation.FilesTransferred);
 
                 await _loggingService.LogAsync(operation.Id, LogLevel.Info, $"OS-native directory copy completed: {totalFiles} files, {FormatBytes(totalSize)}");
                 return true;
@@ -307,8 +306,8 @@ namespace KopioRapido.Core
         {
             if (PlatformDetection.IsWindows)
             {
-                // Use Windows copy command for single file
-                return await ExecuteCommandAsync("copy", new[] { "/Y", source, destination }, cancellationToken);
+                // Use Windows copy command for single file; it is built into cmd, so cmd runs it
+                return await ExecuteCommandAsync("cmd", new[] { "/c", "copy", "/Y", source, destination }, cancellationToken);
             }
             else
             {
@@ -361,7 +360,10 @@ namespace KopioRapido.Core
             outputTask = process.StandardOutput.ReadToEndAsync();
             errorTask = process.StandardError.ReadToEndAsync();
 
-            await process.WaitForExitAsync(cancellationToken);
+            // On cancellation the command is killed before the exception goes on, so it does not
+            // keep copying after the caller has given up.
+            try { await process.WaitForExitAsync(cancellationToken); }
+            catch (OperationCanceledException) { process.Kill(entireProcessTree: true); throw; }
 
             output = await outputTask;
             error = await errorTask;

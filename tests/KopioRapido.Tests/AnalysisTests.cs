@@ -111,4 +111,13 @@ public class AnalysisTests
         Assert.Equal("rsync", result.GetProperty("nativeResult").GetProperty("toolName").GetString());
         Assert.False(Directory.Exists(kp.PathOf("bench")));
     }
+
+    [Fact]
+    public async Task BenchmarkSuiteStopsWhenCancelled()
+    {
+        using var e = new Engine();
+        var suite = e.Get<KopioRapido.Core.Services.BenchmarkService>();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => suite.RunBenchmarkSuiteAsync(e.PathOf("bench"), new CancellationToken(true), _ => { }));
+        Assert.False(Directory.Exists(e.PathOf("bench")));
+    }
 }

@@ -26,6 +26,10 @@ public class CallerTests
         await secrets.SetAsync("token", "s3cret");
         Assert.Equal("s3cret", await new SecretsService(e.PathOf("secrets")).GetAsync("token"));
         Assert.DoesNotContain("s3cret", File.ReadAllText(e.PathOf("secrets/secrets.bin")));
+        // The key stays beside the store: the store alone, copied elsewhere, reads as empty.
+        Directory.CreateDirectory(e.PathOf("copy"));
+        File.Copy(e.PathOf("secrets/secrets.bin"), e.PathOf("copy/secrets.bin"));
+        Assert.Null(await new SecretsService(e.PathOf("copy")).GetAsync("token"));
         await secrets.RemoveAsync("token");
         Assert.Null(await secrets.GetAsync("token"));
     }
@@ -50,7 +54,9 @@ public class CallerTests
         await history.RecordPerformanceAsync("vol-a", "vol-b", TransferMode.Parallel, false, 100);
         await history.RecordPerformanceAsync("vol-a", "vol-b", TransferMode.Parallel, false, 200);
         await history.RecordPerformanceAsync("Unknown", "vol-b", TransferMode.Parallel, false, 900);
+        await history.RecordPerformanceAsync("vol-c", "vol-b", TransferMode.Parallel, false, 50);
         Assert.Equal(150, await history.GetAverageSpeedAsync("vol-a", "vol-b", TransferMode.Parallel, false));
+        Assert.Equal(50, await history.GetAverageSpeedAsync("vol-c", "vol-b", TransferMode.Parallel, false));
         Assert.Null(await history.GetAverageSpeedAsync("vol-a", "vol-b", TransferMode.CopyOnWrite, false));
         Assert.Null(await history.GetAverageSpeedAsync("Unknown", "vol-b", TransferMode.Parallel, false));
     }

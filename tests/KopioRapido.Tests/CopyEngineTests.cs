@@ -76,6 +76,9 @@ public class CopyEngineTests
             File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "bravo");
             File.WriteAllText(Path.Combine(source, "Thumbs.db"), "junk");
             var destination = Path.Combine(other, "moved");
+            Assert.False(EdgeCaseHelper.IsSameFilesystem(source, destination));
+            Assert.False(EdgeCaseHelper.IsSameFilesystem(source, "/dev"));
+            Assert.True(EdgeCaseHelper.IsSameFilesystem(other, destination));
 
             var op = await e.Get<ICopyEngine>().MoveAsync(source, destination);
 
@@ -221,6 +224,14 @@ public class CopyEngineTests
         Assert.Equal(bytes, File.ReadAllBytes(e.PathOf("dst/big.bin")));
         var log = File.ReadAllText(Path.Combine(e.StateDirectory, "Logs", $"{op.Id}.log"));
         Assert.Contains($"Delta sync big.bin: {bytes.Length - bytes.Length / 2} of {bytes.Length} bytes written", log);
+
+        // Its block hash is XxHash64 for every length of tail.
+        for (var length = 0; length <= 100; length++)
+        {
+            var hash = new KopioRapido.Core.Hashing.XxHash64();
+            hash.Append(bytes.AsSpan(0, length));
+            Assert.Equal(System.IO.Hashing.XxHash64.HashToUInt64(bytes.AsSpan(0, length)), hash.Digest());
+        }
     }
 
     [Fact]

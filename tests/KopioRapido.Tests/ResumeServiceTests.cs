@@ -1,3 +1,6 @@
+using KopioRapido.Core.Data;
+using KopioRapido.Core.Data.Entities;
+using KopioRapido.Core.Data.Repositories;
 using KopioRapido.Models;
 using KopioRapido.Services;
 using Xunit;
@@ -41,5 +44,16 @@ public class ResumeServiceTests
         Assert.Equal(new[] { "a.txt", "sub/b.txt" }, loaded.CompletedFiles.Select(f => f.RelativePath).Order());
         Assert.Equal(modified.Ticks, loaded.CompletedFiles.Single(f => f.RelativePath == "sub/b.txt").LastModified.Ticks);
         Assert.Null(await resume.LoadOperationStateAsync("unknown"));
+
+        var completed = engine.Get<CompletedFileRepository>();
+        Assert.True(await completed.ContainsAsync(operation.Id, "a.txt"));
+        await completed.InsertRangeAsync(new[] { new CompletedFileEntity { OperationId = operation.Id, RelativePath = "c.txt", FileSize = 3, LastModified = modified, CompletedAt = modified } });
+        Assert.Equal(modified.Ticks, (await completed.GetByOperationIdAsync(operation.Id)).Single(f => f.RelativePath == "c.txt").LastModified.Ticks);
+
+        // A database service disposed and opened again on the same folder still answers.
+        var database = new DatabaseService(engine.PathOf("db"));
+        await database.EnsureSchemaAsync();
+        database.Dispose();
+        Assert.Empty(await new DatabaseService(engine.PathOf("db")).GetConnection().Table<OperationEntity>().ToListAsync());
     }
 }

@@ -13,6 +13,11 @@ public class TransferFilterTests
         Assert.True(filter.ShouldInclude("notes/a.txt", "a.txt", 10));
         Assert.False(filter.ShouldInclude("obj/Gen.cs", "Gen.cs", 10));
         Assert.False(filter.ShouldInclude("img/a.png", "a.png", 10));
+        Assert.True(filter.ShouldInclude("objects/Gen.cs", "Gen.cs", 10));
+
+        var scoped = new TransferFilter { IncludePatterns = new[] { "src/**/*.cs" } };
+        Assert.True(scoped.ShouldInclude("src/app/Program.cs", "Program.cs", 10));
+        Assert.False(scoped.ShouldInclude("lib/Util.cs", "Util.cs", 10));
     }
 
     [Fact]

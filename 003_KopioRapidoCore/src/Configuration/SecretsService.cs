@@ -21,6 +21,10 @@ public class SecretsService : ISecretsService
     /// </summary>
     private readonly string _secretsFile;
     /// <summary>
+    /// Random key the store is encrypted with, kept beside it and readable by the owner only.
+    /// </summary>
+    private readonly string _keyFile;
+    /// <summary>
     /// Serialises read-modify-write cycles within this instance so concurrent SetAsync calls do not
     /// drop each other's keys.
     /// </summary>
@@ -33,6 +37,7 @@ public class SecretsService : ISecretsService
             "KopioRapido");
         Directory.CreateDirectory(baseDir);
         _secretsFile = Path.Combine(baseDir, "secrets.bin");
+        _keyFile = Path.Combine(baseDir, "secrets.key");
     }
 
     /// <summary>
@@ -86,8 +91,8 @@ public class SecretsService : ISecretsService
     }
 
     /// <summary>
-    /// A missing, unreadable or undecryptable file yields an empty store, so the next write
-    /// replaces it.
+    /// A missing or undecryptable file yields an empty store, so the next write replaces it. A file
+    /// that cannot be read throws, so a write never replaces secrets it could not read.
     /// </summary>
     private async Task<Dictionary<string, string>> ReadStoreAsync()
     {
@@ -99,7 +104,7 @@ public class SecretsService : ISecretsService
             var plain = Decrypt(raw);
             return JsonSerializer.Deserialize<Dictionary<string, string>>(plain) ?? new Dictionary<string, string>();
         }
-        catch
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             return new Dictionary<string, string>();
         }
@@ -122,7 +127,7 @@ public class SecretsService : ISecretsService
     /// Output layout: 4-byte nonce length, 12-byte nonce, 16-byte tag, then ciphertext the same
     /// length as the input.
     /// </summary>
-    private static byte[] Encrypt(byte[] plain)
+    private byte[] Encrypt(byte[] plain)
     {
         using var aes = new AesGcm(MachineKey());
         // A fresh random nonce per write, so one key never reuses a nonce.
@@ -142,9 +147,10 @@ public class SecretsService : ISecretsService
 
     /// <summary>
     /// Reads the layout written by Encrypt; a wrong tag or key makes AesGcm throw, which
-    /// ReadStoreAsync turns into an empty store.
+    /// ReadStoreAsync turns into an empty store. A store written before the key file existed is
+    /// read with the key it was written with, and the next write encrypts it with the key file's.
     /// </summary>
-    private static byte[] Decrypt(byte[] data)
+    private byte[] Decrypt(byte[] data)
     {
         var nonceLen = BitConverter.ToInt32(data, 0);
         var nonce = data.AsSpan(4, nonceLen).ToArray();
@@ -153,11 +159,32 @@ public class SecretsService : ISecretsService
         var plain = new byte[cipher.Length];
 
         using var aes = new AesGcm(MachineKey());
-        aes.Decrypt(nonce, cipher, tag, plain);
+        try
+        {
+            aes.Decrypt(nonce, cipher, tag, plain);
+        }
+        catch (AuthenticationTagMismatchException)
+        {
+            using var legacy = new AesGcm(LegacyKey());
+            legacy.Decrypt(nonce, cipher, tag, plain);
+        }
         return plain;
     }
 
-    private static byte[] MachineKey()
+    private byte[] MachineKey()
+    {
+        if (!File.Exists(_keyFile))
+        {
+            File.WriteAllBytes(_keyFile, RandomNumberGenerator.GetBytes(32));
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                File.SetUnixFileMode(_keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
+        }
+        return File.ReadAllBytes(_keyFile);
+    }
+
+    private static byte[] LegacyKey()
     {
         var id = Environment.UserDomainName + "\\" + Environment.UserName;
         return SHA256.HashData(Encoding.UTF8.GetBytes(id));

@@ -94,9 +94,9 @@ public class DatabaseService : IDisposable
         {
             if (_connection != null)
             {
-                // Disposal errors are swallowed and the field is cleared, so a later access opens
-                // a fresh connection.
-                try { _connection.GetConnection()?.Dispose(); } catch { }
+                // Closing takes the connection out of the shared pool, so a later access opens a
+                // fresh connection. Errors are swallowed and the field is cleared.
+                try { _connection.CloseAsync().GetAwaiter().GetResult(); } catch { }
                 _connection = null;
             }
         }

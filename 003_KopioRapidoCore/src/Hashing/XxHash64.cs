@@ -97,12 +97,12 @@ public sealed class XxHash64
         var remaining = _buffer.AsSpan(0, _bufferLen);
         while (remaining.Length >= 8)
         {
-            result = Rotl(result ^ (ReadUInt64(remaining) * Prime2), 31) * Prime1;
+            result = Rotl(result ^ (Rotl(ReadUInt64(remaining) * Prime2, 31) * Prime1), 27) * Prime1 + Prime4;
             remaining = remaining.Slice(8);
         }
         if (remaining.Length >= 4)
         {
-            result = Rotl(result ^ (ReadUInt32(remaining) * Prime3), 23) * Prime2;
+            result = Rotl(result ^ (ReadUInt32(remaining) * Prime1), 23) * Prime2 + Prime3;
             remaining = remaining.Slice(4);
         }
         while (remaining.Length > 0)
@@ -123,8 +123,8 @@ public sealed class XxHash64
 
     private static ulong MergeRound(ulong acc, ulong val)
     {
-        val = (val * Prime2) + ((val << 31) | (val >> 33));
-        return (acc * Prime2) + ((acc << 31) | (acc >> 33)) ^ val;
+        val = Rotl(val * Prime2, 31) * Prime1;
+        return ((acc ^ val) * Prime1) + Prime4;
     }
 
     private void ProcessBlock(ReadOnlySpan<byte> block)

@@ -158,8 +158,8 @@ public class TransferFilter
                     // Check: prefix + "/**" + suffix
                     var mided = prefix + "/*" + suffix;
                     if (SimpleGlobMatch(mided, t)) return true;
-                    // Also check: **/suffix  (match suffix anywhere)
-                    return GlobMatch(suffix, t) && (t.Contains('/') || GlobMatch(prefix, t));
+                    // Also check: suffix anywhere below the prefix folder
+                    return GlobMatch(suffix, t) && GlobMatch(prefix + "/**", t);
                 }
                 else if (string.IsNullOrEmpty(prefix))
                 {
@@ -168,8 +168,9 @@ public class TransferFilter
                 }
                 else // suffix empty
                 {
-                    // trailing **: match prefix and all subdirectories
-                    return t.StartsWith(prefix.Replace("*", ""), StringComparison.OrdinalIgnoreCase);
+                    // trailing **: match everything below the prefix; "a/**" keeps its "/", so "ab/x" is
+                    // not below "a"
+                    return t.StartsWith(segments[0].Replace("*", ""), StringComparison.OrdinalIgnoreCase);
                 }
             }
         }

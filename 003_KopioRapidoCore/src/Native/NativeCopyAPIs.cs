@@ -50,26 +50,27 @@ internal static class NativeCopyAPIs
         [In] nint pvCallbackContext);
 
     /// <summary>
-    /// Explicit offsets let the error fields overlay the chunk fields at 8 and 12, mimicking a
-    /// native union; which set is valid depends on Type.
+    /// Explicit offsets follow the native union on 64-bit Windows: the ChunkFinished fields come
+    /// after the stream number, flags and the two file handles, and the error fields overlay them
+    /// at 8 and 16; which set is valid depends on Type.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     internal struct COPYFILE2_MESSAGE
     {
         [FieldOffset(0)] public uint Type;
         [FieldOffset(4)] public uint dwReserved;
-        [FieldOffset(8)] public uint dwChunkFinishedFlags;
-        [FieldOffset(12)] public ulong ulChunkSize;
-        [FieldOffset(20)] public ulong ulStreamSize;
-        [FieldOffset(28)] public ulong ulStreamBytesTransferred;
-        [FieldOffset(36)] public ulong ulTotalBytesTransferred;
-        [FieldOffset(44)] public ulong ulTotalFileSize;
+        [FieldOffset(12)] public uint dwChunkFinishedFlags;
+        [FieldOffset(40)] public ulong ulChunkSize;
+        [FieldOffset(48)] public ulong ulStreamSize;
+        [FieldOffset(56)] public ulong ulStreamBytesTransferred;
+        [FieldOffset(72)] public ulong ulTotalBytesTransferred;
+        [FieldOffset(64)] public ulong ulTotalFileSize;
         /// <summary>
-        /// Shares offset 8 with dwChunkFinishedFlags; read it only when Type is
+        /// The copy phase at offset 8 of the error message; read it only when Type is
         /// COPYFILE2_CALLBACK_ERROR.
         /// </summary>
         [FieldOffset(8)] public uint dwErrorFlags;
-        [FieldOffset(12)] public uint dwError;
+        [FieldOffset(16)] public uint dwError;
     }
 
     internal enum COPYFILE2_MESSAGE_TYPE : uint
@@ -108,7 +109,7 @@ internal static class NativeCopyAPIs
     internal const uint FILE_FLAG_OPEN_REPARSE_POINT = 0x00200000;
     internal const uint FILE_FLAG_BACKUP_SEMANTICS = 0x02000000;
     internal const uint IOCTL_STORAGE_QUERY_PROPERTY = 0x002D1400;
-    internal const uint FSCTL_DUPLICATE_EXTENTS_TO_FILE = 0x00090C40;
+    internal const uint FSCTL_DUPLICATE_EXTENTS_TO_FILE = 0x00098344;
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct STORAGE_PROPERTY_QUERY
@@ -207,6 +208,7 @@ internal static class NativeCopyAPIs
         uint nFileSystemNameSize);
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.U1)]
     internal static extern bool CreateSymbolicLinkW(
         string lpSymlinkFileName,
         string lpTargetFileName,

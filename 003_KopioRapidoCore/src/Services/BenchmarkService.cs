@@ -21,7 +21,7 @@ public class BenchmarkService
 
     /// <summary>
     /// With no callback, progress goes to the console with Write, not WriteLine, so the status icon
-    /// lands on the same line as the "Running" text.
+    /// lands on the same line as the "Running" text and then ends that line.
     /// </summary>
     private static void ReportProgress(string message, Action<string>? statusCallback)
     {
@@ -31,7 +31,7 @@ public class BenchmarkService
         }
         else
         {
-            Console.Write(message);
+            Console.Write(message is "✅" or "❌" ? message + Environment.NewLine : message);
         }
     }
 
@@ -210,8 +210,9 @@ public class BenchmarkService
 
             if (op.Status != CopyStatus.Completed)
             {
-                // A status other than Completed goes through the catch below, so it is reported as
-                // Success = false with the message in Notes.
+                // A cancelled run stops the suite. Any other status goes through the catch below,
+                // so it is reported as Success = false with the message in Notes.
+                ct.ThrowIfCancellationRequested();
                 throw new Exception($"Operation failed: {op.ErrorMessage}");
             }
 
@@ -241,7 +242,7 @@ public class BenchmarkService
 
             return result;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new BenchmarkResult
             {

@@ -149,17 +149,17 @@ public class ComparisonBenchmarkService
 
     // ════════════════════ Native move/sync/mirror runners ════════════════════
 
-    private static async Task RunNativeMoveAsync(string src, string dst, CancellationToken ct)
+    private static async Task<bool> RunNativeMoveAsync(string src, string dst, CancellationToken ct)
     {
         // On Windows the paths are embedded in a cmd string inside quotes. On other platforms
         // ArgumentList passes each path as a separate argument with no shell involved.
         var psi = OperatingSystem.IsWindows()
             ? new ProcessStartInfo("cmd", $"/c move /Y \"{src}\" \"{dst}\"")
             : new ProcessStartInfo("mv") { ArgumentList = { src, dst } };
-        await RunNativeProcessAsync(psi, ct);
+        return await RunNativeProcessAsync(psi, ct);
     }
 
-    private static async Task RunNativeSyncAsync(string src, string dst, CancellationToken ct)
+    private static async Task<bool> RunNativeSyncAsync(string src, string dst, CancellationToken ct)
     {
         // Robocopy /XO skips files that are older at the destination, and /R:0 /W:0 turn off retry
         // waits so a locked file cannot stretch the timing. The trailing "/" makes rsync copy the
@@ -167,30 +167,30 @@ public class ComparisonBenchmarkService
         var psi = OperatingSystem.IsWindows()
             ? new ProcessStartInfo("robocopy", $"\"{src}\" \"{dst}\" /E /XO /R:0 /W:0 /NJH /NJS /NFL /NDL /NC /NS /NP")
             : new ProcessStartInfo("rsync") { ArgumentList = { "-a", "--update", src + "/", dst + "/" } };
-        await RunNativeProcessAsync(psi, ct);
+        return await RunNativeProcessAsync(psi, ct);
     }
 
-    private static async Task RunNativeMirrorAsync(string src, string dst, CancellationToken ct)
+    private static async Task<bool> RunNativeMirrorAsync(string src, string dst, CancellationToken ct)
     {
         // Robocopy /MIR and rsync --delete both remove destination entries that are missing from
         // the source, which is what the mirror scenario measures.
         var psi = OperatingSystem.IsWindows()
             ? new ProcessStartInfo("robocopy", $"\"{src}\" \"{dst}\" /MIR /R:0 /W:0 /NJH /NJS /NFL /NDL /NC /NS /NP")
             : new ProcessStartInfo("rsync") { ArgumentList = { "-a", "--delete", src + "/", dst + "/" } };
-        await RunNativeProcessAsync(psi, ct);
+        return await RunNativeProcessAsync(psi, ct);
     }
 
     /// <summary>
     /// Both output streams are drained at the same time as the wait. If the child fills a
-    /// redirected pipe that nobody reads, it blocks and never exits.
+    /// redirected pipe that nobody reads, it blocks and never exits. True when the tool succeeded:
+    /// robocopy below exit code 8, every other tool with 0.
     /// </summary>
-    private static async Task RunNativeProcessAsync(ProcessStartInfo psi, CancellationToken ct)
+    private static async Task<bool> RunNativeProcessAsync(ProcessStartInfo psi, CancellationToken ct)
     {
         psi.UseShellExecute = false; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
         using var p = Process.Start(psi);
-        // If Process.Start returns null, nothing ran and the call returns without error, so the
-        // caller's stopwatch records only the start attempt.
-        if (p == null) return;
+        // If Process.Start returns null, nothing ran and the run counts as failed.
+        if (p == null) return false;
         var stdoutTask = p.StandardOutput.ReadToEndAsync();
         var stderrTask = p.StandardError.ReadToEndAsync();
         // On cancellation the whole process tree is killed before the exception is rethrown, so
@@ -199,17 +199,17 @@ public class ComparisonBenchmarkService
         try { await p.WaitForExitAsync(ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { try { p.Kill(entireProcessTree: true); } catch { } throw; }
         await Task.WhenAll(stdoutTask, stderrTask).ConfigureAwait(false);
+        return psi.FileName == "robocopy" ? p.ExitCode < 8 : p.ExitCode == 0;
     }
 
     /// <summary>
     /// The two passes run in sequence: files newer in b reach a only on the second pass, after b
     /// has already received a's newer files.
     /// </summary>
-    private static async Task RunNativeBidirectionalAsync(string a, string b, CancellationToken ct)
+    private static async Task<bool> RunNativeBidirectionalAsync(string a, string b, CancellationToken ct)
     {
         // rsync is one-directional — simulate a bidirectional sweep as two passes (a→b, b→a).
-        await RunNativeSyncAsync(a, b, ct);
-        await RunNativeSyncAsync(b, a, ct);
+        return await RunNativeSyncAsync(a, b, ct) & await RunNativeSyncAsync(b, a, ct);
     }
 
     /// <summary>Drop OS page caches so the next timed run reads from a cold page cache.</summary>
@@ -265,10 +265,11 @@ public class ComparisonBenchmarkService
         var kopioAvg = AverageBenchmarkResult(kopioResults, "Large File (KopioRapido)");
         var nativeAvg = AverageNativeResult(nativeResults);
 
-        // The speedup is a throughput ratio; 0 when native throughput is 0. For example, 450 MB/s
-        // against 300 MB/s gives 1.5, which is a KopioRapido win. From 0.9 to 1.1 counts as a tie.
+        // The speedup is a throughput ratio; 0 when either tool failed, which names no winner. For
+        // example, 450 MB/s against 300 MB/s gives 1.5, which is a KopioRapido win. From 0.9 to 1.1
+        // counts as a tie.
         var speedup = nativeAvg.ThroughputMBps > 0 ? kopioAvg.ThroughputMBps / nativeAvg.ThroughputMBps : 0;
-        var winner = speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? nativeAvg.ToolName : "Tie";
+        var winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? nativeAvg.ToolName : "Tie";
 
         return new ComparisonResult
         {
@@ -313,7 +314,7 @@ public class ComparisonBenchmarkService
         var nativeAvg = AverageNativeResult(nativeResults);
 
         var speedup = nativeAvg.ThroughputMBps > 0 ? kopioAvg.ThroughputMBps / nativeAvg.ThroughputMBps : 0;
-        var winner = speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? nativeAvg.ToolName : "Tie";
+        var winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? nativeAvg.ToolName : "Tie";
 
         return new ComparisonResult
         {
@@ -406,18 +407,20 @@ public class ComparisonBenchmarkService
         FlushPageCache();
 
         var sw2 = Stopwatch.StartNew();
-        await RunNativeMoveAsync(srcMv, dstMv, ct);
+        var mvOk = await RunNativeMoveAsync(srcMv, dstMv, ct);
         sw2.Stop();
-        double mvSeconds = sw2.Elapsed.TotalSeconds;
+        // A failed native run records 0 seconds, as a failed Kopio run does.
+        double mvSeconds = mvOk ? sw2.Elapsed.TotalSeconds : 0;
 
         long total = 200L * 262_144;
         var kp = new BenchmarkResult { ScenarioName = "Move Cross-Volume", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 200, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
-        var native = new NativeCopyRunner.NativeCopyResult("mv", "mv", mvSeconds, total, 200, mvSeconds > 0 ? (total / 1048576.0) / mvSeconds : 0, true);
-        // The speedup is a time ratio: native seconds divided by Kopio seconds. The 0.0001 s floor
-        // avoids division by zero. For example, mv taking 2.0 s against Kopio's 0.5 s gives 4.0,
-        // and anything above 1.1 names KopioRapido the winner.
-        double xsp = mvSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Move Cross-Volume (copy+delete)", Description = $"Cross-volume move of {200} x {FormatBytes(262_144)}", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = xsp, Winner = xsp > 1.1 ? "KopioRapido" : xsp < 0.9 ? "mv" : "Tie", Analysis = "Both tools copy then delete across filesystems; kp's copy engine + delete phase vs mv." };
+        var native = new NativeCopyRunner.NativeCopyResult("mv", "mv", mvSeconds, total, 200, mvSeconds > 0 ? (total / 1048576.0) / mvSeconds : 0, mvOk);
+        // The speedup is a time ratio: native seconds divided by Kopio seconds, and 0, with no
+        // winner, when either tool failed. The 0.0001 s floor avoids division by zero. For example,
+        // mv taking 2.0 s against Kopio's 0.5 s gives 4.0, and anything above 1.1 names KopioRapido
+        // the winner.
+        double xsp = mvSeconds > 0 && kpSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Move Cross-Volume (copy+delete)", Description = $"Cross-volume move of {200} x {FormatBytes(262_144)}", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = xsp, Winner = xsp == 0 ? "N/A" : xsp > 1.1 ? "KopioRapido" : xsp < 0.9 ? "mv" : "Tie", Analysis = "Both tools copy then delete across filesystems; kp's copy engine + delete phase vs mv." };
         }
         finally
         {
@@ -440,9 +443,12 @@ public class ComparisonBenchmarkService
         {
             await CreateManySmallFilesAsync(side.a, SmallFileCount, 65536);
             await CreateManySmallFilesAsync(side.b, SmallFileCount, 65536);
-            // rewrite 50 files on each side with a later timestamp
+            // half of the one-sided files on each side
+            await CreateManySmallFilesAsync(Path.Combine(side.a, "only_a"), SmallFileCount / 20, 65536);
+            await CreateManySmallFilesAsync(Path.Combine(side.b, "only_b"), SmallFileCount / 20, 65536);
+            // rewrite 50 files on each side with a later timestamp, b's the latest, so b's copies win
             await CreateManySmallFilesAsync(side.a, 50, 65536, new DateTime(2026, 2, 1, 12, 0, 0, DateTimeKind.Utc));
-            await CreateManySmallFilesAsync(side.b, 50, 65536, new DateTime(2026, 2, 1, 12, 0, 0, DateTimeKind.Utc));
+            await CreateManySmallFilesAsync(side.b, 50, 65536, new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc));
         }
         FlushPageCache();
 
@@ -454,17 +460,17 @@ public class ComparisonBenchmarkService
         FlushPageCache();
 
         var sw2 = Stopwatch.StartNew();
-        await RunNativeBidirectionalAsync(aRs, bRs, ct);
+        var rsOk = await RunNativeBidirectionalAsync(aRs, bRs, ct);
         sw2.Stop();
-        double rsSeconds = sw2.Elapsed.TotalSeconds;
+        double rsSeconds = rsOk ? sw2.Elapsed.TotalSeconds : 0;
 
         // 1100 files of 64 KiB each is 70.4 MiB. The scenario's throughput is computed against
         // this fixed figure, not against bytes actually transferred.
         long total = (long)1100 * 65536;
         var kp = new BenchmarkResult { ScenarioName = "Bidirectional", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 1_100, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
-        var native = new NativeCopyRunner.NativeCopyResult("rsync x2", "rsync -a (both directions)", rsSeconds, total, 1_100, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, true);
-        double spb = rsSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Bidirectional (merge)", Description = $"{SmallFileCount} shared + {SmallFileCount/10} one-sided files merged", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = spb, Winner = spb > 1.1 ? "KopioRapido" : spb < 0.9 ? "rsync" : "Tie", Analysis = "kp merges both directions in one pass; rsync needs two." };
+        var native = new NativeCopyRunner.NativeCopyResult("rsync x2", "rsync -a (both directions)", rsSeconds, total, 1_100, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, rsOk);
+        double spb = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Bidirectional (merge)", Description = $"{SmallFileCount} shared + {SmallFileCount/10} one-sided files merged", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = spb, Winner = spb == 0 ? "N/A" : spb > 1.1 ? "KopioRapido" : spb < 0.9 ? "rsync" : "Tie", Analysis = "kp merges both directions in one pass; rsync needs two." };
     }
 
     private async Task<ComparisonResult> RunSyncDeltaComparisonAsync(
@@ -480,7 +486,7 @@ public class ComparisonBenchmarkService
         await CreateManySmallFilesAsync(srcRs, SmallFileCount, 65536);
         foreach (var (s,d) in new[]{(srcKp,dstKp),(srcRs,dstRs)}) {
             await CreateManySmallFilesAsync(d, SmallFileCount, 65536);
-            for (int i=0;i<10;i++) { var f=Path.Combine(s,$"f{i:D4}.bin"); await File.WriteAllBytesAsync(f, new byte[65536]); File.SetLastWriteTimeUtc(f,DateTime.UtcNow); }
+            for (int i=0;i<10;i++) { var f=Path.Combine(s,$"file_{i:D5}.dat"); await File.WriteAllBytesAsync(f, new byte[65536]); File.SetLastWriteTimeUtc(f,DateTime.UtcNow); }
         }
         FlushPageCache();
 
@@ -492,17 +498,17 @@ public class ComparisonBenchmarkService
         FlushPageCache();
 
         var sw2 = Stopwatch.StartNew();
-        await RunNativeSyncAsync(srcRs, dstRs, ct);
+        var rsOk = await RunNativeSyncAsync(srcRs, dstRs, ct);
         sw2.Stop();
-        double rsSeconds = sw2.Elapsed.TotalSeconds;
+        double rsSeconds = rsOk ? sw2.Elapsed.TotalSeconds : 0;
 
         // Throughput counts only the 10 changed files (640 KiB); the unchanged files count as
         // skipped work.
         long total = (long)10 * 65536;
         var kp2 = new BenchmarkResult { ScenarioName = "Sync Delta", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 10, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
-        var native = new NativeCopyRunner.NativeCopyResult("rsync", "rsync -a --update", rsSeconds, total, 10, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, true);
-        double sp = rsSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = $"Sync Delta (10/{SmallFileCount} changed)", Description = $"{SmallFileCount} files, {10} changed — delta transfer", KopioRapidoResult = kp2, NativeResult = native, SpeedupFactor = sp, Winner = sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "rsync" : "Tie", Analysis = "Both tools skip identical files by size+mtime; delta transfer speed." };
+        var native = new NativeCopyRunner.NativeCopyResult("rsync", "rsync -a --update", rsSeconds, total, 10, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, rsOk);
+        double sp = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = $"Sync Delta (10/{SmallFileCount} changed)", Description = $"{SmallFileCount} files, {10} changed — delta transfer", KopioRapidoResult = kp2, NativeResult = native, SpeedupFactor = sp, Winner = sp == 0 ? "N/A" : sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "rsync" : "Tie", Analysis = "Both tools skip identical files by size+mtime; delta transfer speed." };
     }
 
     private async Task<ComparisonResult> RunMirrorDeleteComparisonAsync(
@@ -526,17 +532,17 @@ public class ComparisonBenchmarkService
         FlushPageCache();
 
         var sw2 = Stopwatch.StartNew();
-        await RunNativeMirrorAsync(srcRs, dstRs, ct);
+        var rsOk = await RunNativeMirrorAsync(srcRs, dstRs, ct);
         sw2.Stop();
-        double rsSeconds = sw2.Elapsed.TotalSeconds;
+        double rsSeconds = rsOk ? sw2.Elapsed.TotalSeconds : 0;
 
         // The byte total counts the 1000 source files; deleting the 200 extras adds time but no
         // bytes.
         long total = (long)SmallFileCount * 65536;
         var kp = new BenchmarkResult { ScenarioName = "Mirror Delete", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = SmallFileCount, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
-        var native = new NativeCopyRunner.NativeCopyResult("rsync", "rsync -a --delete", rsSeconds, total, SmallFileCount, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, true);
-        double sp = rsSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Mirror (with deletes)", Description = $"{SmallFileCount} files synced + 200 dest-only files deleted", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = sp, Winner = sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "rsync" : "Tie", Analysis = "Exact mirror incl. deleting destination extras." };
+        var native = new NativeCopyRunner.NativeCopyResult("rsync", "rsync -a --delete", rsSeconds, total, SmallFileCount, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, rsOk);
+        double sp = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Mirror (with deletes)", Description = $"{SmallFileCount} files synced + 200 dest-only files deleted", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = sp, Winner = sp == 0 ? "N/A" : sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "rsync" : "Tie", Analysis = "Exact mirror incl. deleting destination extras." };
     }
 
     private async Task<ComparisonResult> RunMoveComparisonAsync(
@@ -561,15 +567,15 @@ public class ComparisonBenchmarkService
         FlushPageCache();
 
         var sw2 = Stopwatch.StartNew();
-        await RunNativeMoveAsync(srcMv, dstMv, ct);
+        var mvOk = await RunNativeMoveAsync(srcMv, dstMv, ct);
         sw2.Stop();
-        double mvSeconds = sw2.Elapsed.TotalSeconds;
+        double mvSeconds = mvOk ? sw2.Elapsed.TotalSeconds : 0;
 
         long total = (long)200 * 262_144;
         var kp = new BenchmarkResult { ScenarioName = "Move (same-volume)", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 200, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
-        var native = new NativeCopyRunner.NativeCopyResult("mv", "mv", mvSeconds, total, 200, mvSeconds > 0 ? (total / 1048576.0) / mvSeconds : 0, true);
-        double sp = mvSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Move Directory (rename)", Description = $"Same-volume move of {200} x {FormatBytes(262_144)} (rename fast path)", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = sp, Winner = sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "mv" : "Tie", Analysis = "Both tools rename atomically on the same volume; parity is expected." };
+        var native = new NativeCopyRunner.NativeCopyResult("mv", "mv", mvSeconds, total, 200, mvSeconds > 0 ? (total / 1048576.0) / mvSeconds : 0, mvOk);
+        double sp = mvSeconds > 0 && kpSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Move Directory (rename)", Description = $"Same-volume move of {200} x {FormatBytes(262_144)} (rename fast path)", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = sp, Winner = sp == 0 ? "N/A" : sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "mv" : "Tie", Analysis = "Both tools rename atomically on the same volume; parity is expected." };
     }
 
     // ════════════════════ Copy-on-Write Benchmark ════════════════════
@@ -842,6 +848,8 @@ public class ComparisonBenchmarkService
 
     private string AnalyzeLargeFileResult(double speedup, BenchmarkResult kopio, NativeCopyRunner.NativeCopyResult native)
     {
+        if (speedup == 0)
+            return "No comparison: every run of one of the tools failed.";
         if (speedup > 1.2)
             return $"KopioRapido is {speedup:F2}x faster, likely due to native API optimizations and adaptive buffering.";
         else if (speedup < 0.8)
@@ -852,6 +860,8 @@ public class ComparisonBenchmarkService
 
     private string AnalyzeSmallFilesResult(double speedup, BenchmarkResult kopio, NativeCopyRunner.NativeCopyResult native)
     {
+        if (speedup == 0)
+            return "No comparison: every run of one of the tools failed.";
         if (speedup > 1.5)
             return $"KopioRapido is {speedup:F2}x faster with many small files, benefiting from small file fast-path optimizations.";
         else if (speedup < 0.8)

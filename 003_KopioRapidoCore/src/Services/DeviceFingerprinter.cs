@@ -104,7 +104,7 @@ namespace KopioRapido.Core.Services
     {
       try
       {
-        var proc = new Process
+        using var proc = new Process
         {
           StartInfo = new ProcessStartInfo
           {

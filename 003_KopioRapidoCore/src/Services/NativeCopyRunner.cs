@@ -78,12 +78,13 @@ namespace KopioRapido.Core.Services
     {
       var sourceDir = Path.GetDirectoryName(sourcePath)!;
       var fileName = Path.GetFileName(sourcePath);
-      var destDir = Path.GetDirectoryName(destPath)!;
+      // robocopy copies by directory plus file name, so the file is always written under its
+      // source name; for a destPath with another name it goes to a staging folder beside destPath
+      // and is renamed from there.
+      var renamed = !string.Equals(fileName, Path.GetFileName(destPath), StringComparison.OrdinalIgnoreCase);
+      var destDir = renamed ? Path.Combine(Path.GetDirectoryName(destPath)!, $".kp-{Guid.NewGuid():N}") : Path.GetDirectoryName(destPath)!;
       Directory.CreateDirectory(destDir);
 
-      // robocopy copies by directory plus file name, so the file is always written under its
-      // source name; a different name in destPath is not applied, and the stats lambda then finds
-      // nothing there.
       var args = $"\"{sourceDir}\" \"{destDir}\" \"{fileName}\" /NJH /NJS /NDL /NC /NS /NP /R:1 /W:1";
       var cmdLine = $"robocopy {args}";
       // argList is what is actually passed to the tool; the quoted args string only builds the
@@ -92,6 +93,11 @@ namespace KopioRapido.Core.Services
 
       return await RunProcessAsync("robocopy", argList, cmdLine, ct, async () =>
       {
+        if (renamed)
+        {
+          File.Move(Path.Combine(destDir, fileName), destPath, overwrite: true);
+          Directory.Delete(destDir);
+        }
         var destInfo = new FileInfo(destPath);
         // Reports the destination file's size, which is counted even if the file was already
         // present before the copy.
@@ -224,16 +230,17 @@ namespace KopioRapido.Core.Services
         var outputTask = process.StandardOutput.ReadToEndAsync();
         var errorTask = process.StandardError.ReadToEndAsync();
 
-        // Cancellation throws here and is reported as a failed result by the catch; the child
-        // process itself is not killed.
-        await process.WaitForExitAsync(ct);
+        // Cancellation kills the child process and throws here, and is reported as a failed
+        // result by the catch.
+        try { await process.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { process.Kill(entireProcessTree: true); throw; }
         output = await outputTask;
         var error = await errorTask;
         sw.Stop();
 
-        // robocopy exit codes 0–3 mean success, including "files copied" and "extra files"; 8 and
-        // above are errors. The other tools use 0 for success.
-        bool success = executable == "robocopy" ? process.ExitCode <= 3 : process.ExitCode == 0;
+        // robocopy exit codes 0–7 mean success, including "files copied", "extra files" and
+        // "mismatched files"; 8 and above are errors. The other tools use 0 for success.
+        bool success = executable == "robocopy" ? process.ExitCode < 8 : process.ExitCode == 0;
 
         if (!success)
         {

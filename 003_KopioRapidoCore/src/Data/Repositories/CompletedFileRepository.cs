@@ -31,10 +31,10 @@ namespace KopioRapido.Core.Data.Repositories
         /// </summary>
         public async Task<bool> ContainsAsync(string operationId, string relativePath)
         {
-            var result = await Connection.QueryAsync<int>(
+            var result = await Connection.ExecuteScalarAsync<int>(
                 "SELECT COUNT(*) FROM CompletedFiles WHERE OperationId = ? AND RelativePath = ?",
                 operationId, relativePath);
-            return result.FirstOrDefault() > 0;
+            return result > 0;
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace KopioRapido.Core.Data.Repositories
                 await conn.ExecuteAsync(@"
                     INSERT OR IGNORE INTO CompletedFiles (OperationId, RelativePath, FileSize, LastModified, CompletedAt)
                     VALUES (@Op, @Path, @Size, @Last, @Done);",
-                    entity.OperationId, entity.RelativePath, entity.FileSize, entity.LastModified.ToString("o"), entity.CompletedAt.ToString("o"))
+                    entity.OperationId, entity.RelativePath, entity.FileSize, entity.LastModified, entity.CompletedAt)
                     .ConfigureAwait(false);
                 count++;
             }

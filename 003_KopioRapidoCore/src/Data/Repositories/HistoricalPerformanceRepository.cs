@@ -22,7 +22,11 @@ namespace KopioRapido.Core.Data.Repositories
             => QueryAsync<HistoricalPerformanceEntity>("SELECT * FROM HistoricalPerformance WHERE SourceVolumeId = ? AND DestVolumeId = ? AND Strategy = ? AND Compression = ?", sourceVolumeId, destVolumeId, strategy, compression ? 1 : 0)
                 .ContinueWith(t => t.Result.FirstOrDefault());
 
-        public Task<int> InsertOrReplaceAsync(HistoricalPerformanceEntity entity) => InsertOrReplaceAsync<HistoricalPerformanceEntity>(entity);
+        /// <summary>
+        /// A new row (Id 0) is inserted so SQLite assigns its Id; an existing row is replaced.
+        /// </summary>
+        public Task<int> InsertOrReplaceAsync(HistoricalPerformanceEntity entity) =>
+            entity.Id == 0 ? InsertAsync<HistoricalPerformanceEntity>(entity) : InsertOrReplaceAsync<HistoricalPerformanceEntity>(entity);
 
         public Task<List<HistoricalPerformanceEntity>> GetAllAsync() => GetAllAsync<HistoricalPerformanceEntity>();
     }

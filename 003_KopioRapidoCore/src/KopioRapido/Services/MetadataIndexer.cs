@@ -70,7 +70,9 @@ public class MetadataIndexer : IMetadataIndexer, IAsyncDisposable
                     // Checked per file, so a copy that starts mid-scan stops the remaining files,
                     // but updates already queued are still written.
                     if (_isCopyActive) break;
-                    await UpdateIndexAsync(file.FullName, file.Length, file.LastWriteTimeUtc).ConfigureAwait(false);
+                    // A file that vanishes before its length is read is passed over, not the rest.
+                    try { await UpdateIndexAsync(file.FullName, file.Length, file.LastWriteTimeUtc).ConfigureAwait(false); }
+                    catch (IOException) { }
                 }
             }
             catch { }
@@ -159,12 +161,13 @@ public class MetadataIndexer : IMetadataIndexer, IAsyncDisposable
 
     public async Task<List<IndexedFile>> GetIndexedDirectoryAsync(string directoryPath)
     {
-        // List files under a particular directory prefix
-        string searchPattern = directoryPath + Path.DirectorySeparatorChar + "%";
-        // For "C:\Docs" the pattern is "C:\Docs\%". It matches files in nested subfolders as well,
-        // but not an entry for the folder path itself.
+        // List files under a particular directory prefix; "\", "%" and "_" in the path are escaped,
+        // so they match only themselves
+        string searchPattern = (directoryPath + Path.DirectorySeparatorChar).Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+        // For "C:\Docs" the pattern is "C:\\Docs\\%". It matches files in nested subfolders as
+        // well, but not an entry for the folder path itself.
         var entities = await _repo.QueryAsync<MetadataIndexEntity>(
-            "SELECT * FROM MetadataIndex WHERE Path LIKE ?", searchPattern);
+            "SELECT * FROM MetadataIndex WHERE Path LIKE ? ESCAPE '\\'", searchPattern);
 
         return entities.Select(entity => new IndexedFile(entity.Path, entity.Size, entity.LastModified, entity.Hash)).ToList();
     }
