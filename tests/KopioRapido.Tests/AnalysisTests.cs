@@ -110,6 +110,10 @@ public class AnalysisTests
         Assert.True(result.GetProperty("kopioRapidoResult").GetProperty("durationSeconds").GetDouble() > 0);
         Assert.Equal("rsync", result.GetProperty("nativeResult").GetProperty("toolName").GetString());
         Assert.False(Directory.Exists(kp.PathOf("bench")));
+
+        (exit, output, _) = kp.Run("benchmark", "--compare", "--scenario", "Network", "--work-dir", kp.PathOf("bench[1]"));
+        Assert.True(exit == 0, output);
+        Assert.Contains("bench[1]", output);
     }
 
     [Fact]

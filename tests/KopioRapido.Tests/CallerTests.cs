@@ -100,7 +100,10 @@ public class CallerTests
         };
         var exporter = new PerformanceReportExporter();
         await exporter.ExportBenchmarkToFileAsync(results, e.PathOf("bench.json"));
-        await exporter.ExportBenchmarkToFileAsync(results, e.PathOf("bench.csv"));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");
+        try { await exporter.ExportBenchmarkToFileAsync(results, e.PathOf("bench.csv")); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         var json = JsonDocument.Parse(File.ReadAllText(e.PathOf("bench.json"))).RootElement;
         Assert.Equal(256, json.GetProperty("Results")[0].GetProperty("ThroughputMBps").GetDouble());

@@ -66,6 +66,7 @@ public class CliTests
             Assert.Equal(0, exit);
             Assert.Contains("copy", output);
         }
+        Assert.Contains("compdef _kp kp", kp.Run("completion", "zsh").Output);
         Assert.Equal(2, kp.Run("completion").ExitCode);
         Assert.Equal(1, kp.Run("completion", "fish").ExitCode);
     }

@@ -152,6 +152,26 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(0, exit);
         Assert.Equal("alpha", File.ReadAllText(_kp.PathOf("back/a.txt")));
 
+        // Sync keeps a remote extra, mirror deletes it; a mirror into a new folder plans fine.
+        _kp.Write("remote/in/extra.txt", "extra");
+        Assert.Equal(0, _kp.Run("sync", "./dir", "folder:/in").ExitCode);
+        Assert.True(File.Exists(_kp.PathOf("remote/in/extra.txt")));
+        Assert.Equal(0, _kp.Run("mirror", "./dir", "folder:/in").ExitCode);
+        Assert.False(File.Exists(_kp.PathOf("remote/in/extra.txt")));
+        Assert.Equal(0, _kp.Run("mirror", "folder:/in", "./fresh", "--analyze").ExitCode);
+
+        // A move takes only what the filter lets through, both ways; a single file is moved too.
+        _kp.Write("dir/sub/keep.log", "log");
+        Assert.Equal(0, _kp.Run("move", "./dir", "folder:/mv", "--exclude", "*.log").ExitCode);
+        Assert.Equal(new[] { "keep.log" }, Directory.GetFiles(_kp.PathOf("dir"), "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        _kp.Write("remote/mv/sub/keep.log", "log");
+        Assert.Equal(0, _kp.Run("move", "folder:/mv", "./moved", "--exclude", "*.log").ExitCode);
+        Assert.Equal("bravo", File.ReadAllText(_kp.PathOf("moved/sub/b.txt")));
+        Assert.Equal(new[] { "keep.log" }, Directory.GetFiles(_kp.PathOf("remote/mv"), "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        _kp.Write("one.txt", "one");
+        Assert.Equal(0, _kp.Run("move", "./one.txt", "folder:/").ExitCode);
+        Assert.False(File.Exists(_kp.PathOf("one.txt")));
+
         Assert.Equal(1, _kp.Run("copy", "./dir", "nosuch:/in").ExitCode);
     }
 
@@ -196,7 +216,7 @@ public sealed class PluginTests : IDisposable
         {
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (!Seen().Contains("Watching") && DateTime.UtcNow < deadline) await Task.Delay(100);
-            File.WriteAllText(Path.Combine(_kp.PluginsDirectory, Plugin, "changed.txt"), "x");
+            File.WriteAllText(Path.Combine(_kp.PluginsDirectory, Plugin, "changed[1].txt"), "x");
             while (!Seen().Contains("reload") && DateTime.UtcNow < deadline) await Task.Delay(100);
             Assert.Contains("Silent reload", Seen());
         }

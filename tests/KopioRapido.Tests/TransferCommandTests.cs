@@ -144,8 +144,10 @@ public class TransferCommandTests
         Assert.Equal("Completed", report.GetProperty("Operation").GetProperty("Status").GetString());
         Assert.Equal(3, report.GetProperty("Transfer").GetProperty("FilesTransferred").GetInt32());
 
+        kp.Environment["LC_ALL"] = "fi_FI.UTF-8";
         Assert.Equal(0, kp.Run("copy", "src", "dst2", "--plain", "--export", "report.csv").ExitCode);
         Assert.Contains("Files Transferred,3", File.ReadAllLines(kp.PathOf("report.csv")));
+        Assert.All(File.ReadAllLines(kp.PathOf("report.csv")), line => Assert.Equal(2, line.Split(',').Length));
 
         var (exit, output, _) = kp.Run("copy", "src", "dst3", "--export", "report.txt");
         Assert.Equal(2, exit);
@@ -182,7 +184,7 @@ public class TransferCommandTests
     public async Task ResumeFinishesAnInterruptedOperationFromItsStateDirectory()
     {
         using var kp = new Kp();
-        for (var i = 0; i < 10; i++) kp.Write($"src/f{i}.txt", $"file {i}");
+        for (var i = 0; i < 10; i++) kp.Write($"src[1]/f{i}.txt", $"file {i}");
         var state = kp.PathOf("state");
         string id;
         // The interrupted run: cancelled after three files, with its state in the state folder.
@@ -191,7 +193,7 @@ public class TransferCommandTests
             var engine = (ICopyEngine)((IServiceProvider)services).GetService(typeof(ICopyEngine))!;
             using var cts = new CancellationTokenSource();
             var files = 0;
-            var operation = await engine.CopyAsync(kp.PathOf("src"), kp.PathOf("dst"),
+            var operation = await engine.CopyAsync(kp.PathOf("src[1]"), kp.PathOf("dst"),
                 new InlineProgress(p => { if (p.FileName.Length > 0 && ++files == 3) cts.Cancel(); }), cts.Token, TransferStrategy.Sequential("test"));
             Assert.Equal(CopyStatus.Cancelled, operation.Status);
             id = operation.Id;

@@ -31,8 +31,10 @@ public class BenchmarkCommand : Command<BenchmarkSettings>
         // JSON mode sends messages raw to standard error so they never mix with the JSON on
         // standard output; otherwise they are rendered as Spectre markup.
         void log(string msg) { if (settings.Json) Console.Error.WriteLine(msg); else AnsiConsole.MarkupLine(msg); }
+        // Text from outside, such as a path, is escaped for markup, so its square brackets print.
+        string plain(string text) => settings.Json ? text : Markup.Escape(text);
         log("[blue]🚀 Starting KopioRapido Benchmark Suite[/]");
-        log($"📂 Working Directory: {workDir}");
+        log($"📂 Working Directory: {plain(workDir)}");
 
         if (settings.Compare)
         {
@@ -97,8 +99,8 @@ public class BenchmarkCommand : Command<BenchmarkSettings>
         catch (Exception ex)
         {
             // The message is escaped because square brackets in it would otherwise be parsed as
-            // markup.
-            AnsiConsole.MarkupLine($"[red]Benchmark failed: {Markup.Escape(ex.Message)}[/]");
+            // markup; in JSON mode it goes to standard error with the other messages.
+            log($"[red]Benchmark failed: {plain(ex.Message)}[/]");
             return 1;
         }
 

@@ -85,7 +85,7 @@ namespace KopioRapido.CLI.Commands
 
             if (output == null)
             {
-                AnsiConsole.MarkupLine($"[red]Unknown shell: {settings.Shell}[/]");
+                AnsiConsole.MarkupLine($"[red]Unknown shell: {Markup.Escape(settings.Shell)}[/]");
                 AnsiConsole.MarkupLine("Supported shells: bash, zsh, powershell");
                 return 1;
             }
@@ -150,6 +150,13 @@ namespace KopioRapido.CLI.Commands
             sb.AppendLine("        " + opts);
             sb.AppendLine("    fi");
             sb.AppendLine("}");
+            // Autoloaded from fpath the file runs as _kp itself and completes; sourced, it
+            // registers _kp for kp.
+            sb.AppendLine("if [[ \"${funcstack[1]}\" == _kp ]]; then");
+            sb.AppendLine("    _kp \"$@\"");
+            sb.AppendLine("else");
+            sb.AppendLine("    compdef _kp kp");
+            sb.AppendLine("fi");
             return sb.ToString();
         }
 

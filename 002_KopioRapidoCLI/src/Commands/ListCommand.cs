@@ -85,9 +85,9 @@ namespace KopioRapido.CLI.Commands
             {
                 entries = ListLocal(path, recursive, maxDepth);
             }
-            catch (Exception ex) when (ex is DirectoryNotFoundException or FileNotFoundException or IOException)
+            catch (Exception ex) when (ex is DirectoryNotFoundException or FileNotFoundException or IOException or UnauthorizedAccessException)
             {
-                AnsiConsole.MarkupLine($"[red]✗ Error: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]✗ Error: {Markup.Escape(ex.Message)}[/]");
                 return 1;
             }
 

@@ -70,8 +70,8 @@ namespace KopioRapido.CLI.Commands
             if (!settings.Json)
             {
                 AnsiConsole.MarkupLine($"[blue]Resuming {operation.OperationType} operation:[/]");
-                AnsiConsole.MarkupLine($"  Source: {operation.SourcePath}");
-                AnsiConsole.MarkupLine($"  Destination: {operation.DestinationPath}");
+                AnsiConsole.MarkupLine($"  Source: {Markup.Escape(operation.SourcePath)}");
+                AnsiConsole.MarkupLine($"  Destination: {Markup.Escape(operation.DestinationPath)}");
                 AnsiConsole.MarkupLine($"  Progress: {operation.FilesTransferred}/{operation.TotalFiles} files");
                 AnsiConsole.MarkupLine($"  Status: {operation.Status}");
                 Console.WriteLine();

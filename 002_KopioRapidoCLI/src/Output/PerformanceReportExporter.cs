@@ -6,6 +6,7 @@
  * writers compute duration, average speed and compression ratio the same way, so the JSON and CSV
  * files agree. Text fields in CSV output pass through one shared quoting helper.
  */
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using KopioRapido.Core.Services;
@@ -151,15 +152,16 @@ public class PerformanceReportExporter
         // should find rows by the Metric column, not by position.
         if (operation.EndTime.HasValue)
             sb.AppendLine($"End Time,{operation.EndTime.Value:O}");
-        sb.AppendLine($"Duration (seconds),{duration.TotalSeconds:F2}");
+        // Numbers are written with the invariant culture, so a decimal comma never splits a field.
+        sb.AppendLine(CultureInfo.InvariantCulture, $"Duration (seconds),{duration.TotalSeconds:F2}");
         sb.AppendLine($"Files Transferred,{operation.FilesTransferred}");
         sb.AppendLine($"Files Deleted,{operation.FilesDeleted}");
         sb.AppendLine($"Files Skipped,{operation.FilesSkipped}");
         sb.AppendLine($"Files Verified,{operation.FilesVerified}");
         sb.AppendLine($"Bytes Transferred,{operation.BytesTransferred}");
-        sb.AppendLine($"Average Speed (MB/s),{avgSpeed:F2}");
+        sb.AppendLine(CultureInfo.InvariantCulture, $"Average Speed (MB/s),{avgSpeed:F2}");
         sb.AppendLine($"Files Compressed,{operation.FilesCompressed}");
-        sb.AppendLine($"Compression Ratio,{compressionRatio:F2}");
+        sb.AppendLine(CultureInfo.InvariantCulture, $"Compression Ratio,{compressionRatio:F2}");
         sb.AppendLine($"Bytes Saved (Compression),{operation.TotalUncompressedBytes - operation.TotalCompressedBytes}");
         sb.AppendLine($"Instant Copy File Count (CoW),{operation.InstantCopyFileCount}");
         sb.AppendLine($"Native API File Count,{operation.NativeApiFileCount}");
@@ -212,8 +214,8 @@ public class PerformanceReportExporter
         foreach (var result in results)
         {
             // Success prints as True or False. Only the name and the notes are escaped, because
-            // the other columns are numbers or booleans.
-            sb.AppendLine($"{EscapeCsvValue(result.ScenarioName)},{result.Success},{result.DurationSeconds:F2},{result.ThroughputMBps:F2},{result.TotalBytes},{result.TotalFiles},{EscapeCsvValue(result.Notes)}");
+            // the other columns are numbers or booleans, written with the invariant culture.
+            sb.AppendLine(CultureInfo.InvariantCulture, $"{EscapeCsvValue(result.ScenarioName)},{result.Success},{result.DurationSeconds:F2},{result.ThroughputMBps:F2},{result.TotalBytes},{result.TotalFiles},{EscapeCsvValue(result.Notes)}");
         }
 
         await File.WriteAllTextAsync(filePath, sb.ToString());

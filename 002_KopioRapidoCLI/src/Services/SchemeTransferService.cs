@@ -95,6 +95,8 @@ public class SchemeTransferService
                 }
             }
             else result.FilesSkipped++;
+            if (op == CopyOperationType.Move && !dryRun)
+                DeleteLocalTree(localPath, filter);
             return;
         }
 
@@ -123,12 +125,12 @@ public class SchemeTransferService
             else result.FilesSkipped++;
         }
 
-        if (op == CopyOperationType.Sync)
+        if (op == CopyOperationType.Mirror)
             await DeleteRemoteExtrasAsync(dst, remoteBase, WalkLocalAll(localPath, filter), filter, dryRun, log, result);
 
         // Source is removed only after all uploads and deletes finish without an exception.
         if (op == CopyOperationType.Move && !dryRun)
-            DeleteLocalTree(localPath);
+            DeleteLocalTree(localPath, filter);
     }
 
     // ------------------------------------------------------------------
@@ -189,17 +191,17 @@ public class SchemeTransferService
             else result.FilesSkipped++;
         }
 
-        if (op == CopyOperationType.Sync)
+        if (op == CopyOperationType.Mirror)
         {
             var remoteSet = allFiles.Select(f => ToRelative(remotePath, f.Path))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             DeleteLocalExtras(localDest, remoteSet, filter, dryRun, log, result);
         }
 
-        // The whole remote tree is deleted recursively, including files the filter excluded from
-        // the download.
+        // Only the downloaded files are deleted from the remote tree, with the folders they leave
+        // empty; files the filter excluded stay.
         if (op == CopyOperationType.Move && !dryRun)
-            await src.DeleteAsync(remotePath, true);
+            await DeleteMovedRemoteAsync(src, remotePath, allFiles.Select(f => f.Path).ToHashSet());
     }
 
     // ------------------------------------------------------------------
@@ -282,11 +284,14 @@ public class SchemeTransferService
                     result.FilesCopied++;
                     log?.Invoke($"copy    {f.Path} → {destFile}");
                 }
+                // Of a tree, only the copied files go, with the folders they leave empty.
+                if (op == CopyOperationType.Move && !dryRun)
+                    await DeleteMovedRemoteAsync(src, sourcePath, remoteFiles.Select(f => f.Path).ToHashSet());
             }
 
             // Source is deleted only after every file has uploaded; any failure before this throws
             // and leaves the source intact.
-            if (op == CopyOperationType.Move && !dryRun)
+            if (op == CopyOperationType.Move && !dryRun && srcEntry.Kind == TransportEntryKind.File)
                 await src.DeleteAsync(sourcePath, true);
         }
         finally
@@ -298,7 +303,7 @@ public class SchemeTransferService
     }
 
     // ------------------------------------------------------------------
-    // Deletes used by Sync/Mirror
+    // Deletes used by Mirror and Move
     // ------------------------------------------------------------------
     private static async Task DeleteRemoteExtrasAsync(ISchemeTransport dst, string remoteBase,
         IEnumerable<(string Full, string Rel, bool IsDir)> localTree,
@@ -350,12 +355,13 @@ public class SchemeTransferService
         foreach (var d in remoteDirs.OrderByDescending(d => d.Path.Count(c => c == '/')))
         {
             var rel = ToRelative(remoteBase, d.Path);
-            // Directories have no filter applied, so any remote directory with no matching local
-            // directory is deleted recursively, including contents the filter would have excluded.
+            // A remote directory with no matching local directory is deleted once the file pass
+            // above has emptied it; one still holding files the filter excluded stays.
             if (localDirs.Contains(rel)) continue;
+            if (!dryRun && (await dst.ListAsync(d.Path)).Count > 0) continue;
             result.FilesDeleted++;
             log?.Invoke($"delete  {d.Path}/");
-            if (!dryRun) await dst.DeleteAsync(d.Path, true);
+            if (!dryRun) await dst.DeleteAsync(d.Path, false);
         }
     }
 
@@ -374,7 +380,7 @@ public class SchemeTransferService
             IEnumerable<string> items;
             // Unreadable directories are skipped silently instead of failing the whole sync.
             try { items = Directory.EnumerateFileSystemEntries(dir); }
-            catch (UnauthorizedAccessException) { continue; }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or DirectoryNotFoundException) { continue; }
 
             foreach (var item in items)
             {
@@ -401,27 +407,49 @@ public class SchemeTransferService
         }
 
         // Deepest-first so a directory is tried only after its subdirectories; a non-empty
-        // directory throws IOException and is left, yet it was already counted and logged as
-        // deleted.
+        // directory throws IOException and is left, and is not counted or logged as deleted.
         foreach (var d in dirs.OrderByDescending(d => d.Count(c => c == Path.DirectorySeparatorChar)))
         {
             var rel = Path.GetRelativePath(root, d).Replace(Path.DirectorySeparatorChar, '/');
             // remoteSet holds only file paths, so this check rarely matches a directory; empty
             // local directories are generally removed.
             if (remoteSet.Contains(rel)) continue;
+            if (!dryRun)
+                try { Directory.Delete(d, false); } catch (IOException) { continue; /* not empty */ }
             result.FilesDeleted++;
             log?.Invoke($"delete  {rel}/");
-            if (!dryRun)
-                try { Directory.Delete(d, false); } catch (IOException) { /* not empty */ }
         }
     }
 
-    private static void DeleteLocalTree(string path)
+    /// <summary>
+    /// Deletes what a move took from a local tree: the files the filter lets through, then the
+    /// folders they leave empty, deepest first. Excluded files stay where they are.
+    /// </summary>
+    private static void DeleteLocalTree(string path, TransferFilter filter)
     {
         if (File.GetAttributes(path).HasFlag(FileAttributes.Directory))
-            Directory.Delete(path, recursive: true);
+        {
+            var tree = WalkLocalAll(path, filter).ToList();
+            foreach (var (full, _, _) in tree.Where(e => !e.IsDir)) File.Delete(full);
+            foreach (var dir in tree.Where(e => e.IsDir).Select(e => e.Full).Reverse().Append(path))
+                if (!Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
+        }
         else
             File.Delete(path);
+    }
+
+    /// <summary>
+    /// Deletes the moved files of a remote tree, then each of its folders left empty, deepest
+    /// first; files the filter excluded stay.
+    /// </summary>
+    private static async Task DeleteMovedRemoteAsync(ISchemeTransport t, string dir, ISet<string> moved)
+    {
+        foreach (var e in await t.ListAsync(dir))
+        {
+            if (e.Kind == TransportEntryKind.Directory) await DeleteMovedRemoteAsync(t, e.Path, moved);
+            else if (moved.Contains(e.Path)) await t.DeleteAsync(e.Path, false);
+        }
+        if ((await t.ListAsync(dir)).Count == 0) await t.DeleteAsync(dir, false);
     }
 
     // ------------------------------------------------------------------

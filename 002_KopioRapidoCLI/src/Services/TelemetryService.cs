@@ -261,7 +261,7 @@ public sealed class TelemetryService : ITelemetryService
         {
             // The per-request token limits how long a flush can block the process on exit.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(4));
-            var resp = await _http.PostAsJsonAsync(url, body, cts.Token);
+            using var resp = await _http.PostAsJsonAsync(url, body, cts.Token);
             // The throw is caught right below, so a status that is not a success is ignored the
             // same way a network error is.
             if (!resp.IsSuccessStatusCode)

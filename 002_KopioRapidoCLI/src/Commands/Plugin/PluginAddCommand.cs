@@ -49,7 +49,7 @@ namespace KopioRapido.CLI.Commands.Plugin
             }
             else
             {
-                AnsiConsole.MarkupLine($"[red]✗ Failed to install plugin: {result.ErrorMessage}[/]");
+                AnsiConsole.MarkupLine($"[red]✗ Failed to install plugin: {Markup.Escape(result.ErrorMessage ?? string.Empty)}[/]");
                 _logger.LogError("Plugin install failed: {ErrorMessage}", result.ErrorMessage);
                 return 1;
             }

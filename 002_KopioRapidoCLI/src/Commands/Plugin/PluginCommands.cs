@@ -156,7 +156,7 @@ public class PluginDevCommand : PluginBaseCommand<PluginDevSettings>
         watcher.Changed += async (s, e) =>
         {
             _logger.LogDebug("File changed: {FullPath}", e.FullPath);
-            AnsiConsole.MarkupLine($"[yellow]File changed: {e.Name}[/]");
+            AnsiConsole.MarkupLine($"[yellow]File changed: {Markup.Escape(e.Name ?? string.Empty)}[/]");
 
             // The handler runs on a watcher thread, so a reload can start while an earlier one
             // from the same save is still running.
@@ -169,7 +169,7 @@ public class PluginDevCommand : PluginBaseCommand<PluginDevSettings>
             }
             else
             {
-                AnsiConsole.MarkupLine($"[red]Reload failed: {result.ErrorMessage}[/]");
+                AnsiConsole.MarkupLine($"[red]Reload failed: {Markup.Escape(result.ErrorMessage ?? string.Empty)}[/]");
             }
         };
 
