@@ -77,6 +77,7 @@ public class PluginLoader : IDisposable
 
             if (pluginType == null)
             {
+                context.Context.Unload();
                 return PluginLoadResult.Failed("No plugin type found implementing IKopioRapidoPlugin");
             }
 
@@ -108,6 +109,7 @@ public class PluginLoader : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to load plugin: {PluginName}", pluginName);
+            context.Context.Unload();
             return PluginLoadResult.Failed($"Failed to load plugin: {ex.Message}");
         }
     }
@@ -145,12 +147,11 @@ public class PluginLoader : IDisposable
         }
 
         _logger.LogDebug("Performing full reload for {PluginName}", pluginName);
-        // The entry is removed before unloading and reloading so that LoadPlugin does not return
-        // AlreadyLoaded. On a failed reload the plugin stays unloaded and untracked.
-        _loadedPlugins.Remove(pluginName);
-        // Unload only starts collection; the assemblies are freed once nothing outside the context
-        // still references the old instance or its types.
-        existing.Context.Unload();
+        // The old instance is disposed and its entry removed before reloading, as UnloadPlugin
+        // does, so that LoadPlugin does not return AlreadyLoaded. On a failed reload the plugin
+        // stays unloaded and untracked. Unload only starts collection; the assemblies are freed
+        // once nothing outside the context still references the old instance or its types.
+        UnloadPlugin(pluginName);
 
         var loadResult = LoadPlugin(pluginName);
         return loadResult.IsSuccess
@@ -323,11 +324,12 @@ public class PluginAssemblyLoadContext : AssemblyLoadContext
 
     /// <summary>
     /// Only assemblies named in the plugin's own folder load into this context; returning null
-    /// leaves resolution to the default context, so shared contract assemblies such as the plugin
-    /// API resolve to the host's copy.
+    /// leaves resolution to the default context, so the plugin API, a shared contract, resolves to
+    /// the host's copy even when the plugin folder holds one.
     /// </summary>
     protected override Assembly? Load(AssemblyName assemblyName)
     {
+        if (assemblyName.Name == typeof(IKopioRapidoPlugin).Assembly.GetName().Name) return null;
         var sharedPath = Path.Combine(_pluginDirectory, $"{assemblyName.Name}.dll");
         if (File.Exists(sharedPath))
         {

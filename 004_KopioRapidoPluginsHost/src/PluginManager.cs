@@ -92,13 +92,14 @@ public class PluginManager : IDisposable
 
             try
             {
-                // An Initialize failure is logged only; the plugin stays loaded and the returned
-                // result still reports success.
+                // An Initialize failure unloads the plugin again and the load reports the failure.
                 plugin.Initialize(_services).Wait();
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to initialize plugin: {PluginName}", pluginName);
+                _loader.UnloadPlugin(pluginName);
+                return PluginLoadResult.Failed($"Failed to initialize plugin: {ex.GetBaseException().Message}");
             }
         }
         return result;
@@ -270,7 +271,11 @@ public class PluginManager : IDisposable
         {
             if (!_loader.IsLoaded(pluginName))
             {
-                LoadPlugin(pluginName);
+                var loadResult = LoadPlugin(pluginName);
+                if (!loadResult.IsSuccess)
+                {
+                    return RegistryToggleResult.Failed($"Load failed: {loadResult.ErrorMessage}");
+                }
             }
         }
         else

@@ -149,7 +149,9 @@ public class PluginRegistryClient
             return UpdateCheckResult.Pinned(pinnedVersion, entry.Version);
         }
 
-        if (entry.Version != installedVersion)
+        // Dotted versions compare by number, so only a newer one counts; others by their text.
+        if (Version.TryParse(entry.Version, out var available) && Version.TryParse(installedVersion, out var installed)
+            ? available > installed : entry.Version != installedVersion)
         {
             return UpdateCheckResult.Available(installedVersion, entry.Version);
         }

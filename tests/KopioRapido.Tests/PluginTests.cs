@@ -48,6 +48,8 @@ public sealed class PluginTests : IDisposable
         var zip = _kp.PathOf($"served/{Plugin}-{version}.zip");
         using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
         archive.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, "FolderTransport.dll"), "FolderTransport.dll");
+        // A plugin's build output holds its own copy of the plugin API.
+        archive.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, "KopioRapido.Plugins.Api.dll"), "KopioRapido.Plugins.Api.dll");
         var manifest = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, Plugin, "plugin.json")).Replace("\"1.0.0\"", $"\"{version}\"");
         using var writer = new StreamWriter(archive.CreateEntry("plugin.json").Open());
         writer.Write(manifest);
@@ -89,6 +91,13 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(0, exit);
         Assert.Contains("updated to v1.1.0", output);
         Assert.Contains("\"1.1.0\"", InstalledManifest);
+
+        // An update whose plugin fails to initialize is not reported as done.
+        File.WriteAllText(Path.Combine(_kp.PluginsDirectory, Plugin, "settings.json"), "{broken");
+        Serve("1.2.0");
+        (exit, output, _) = _kp.Run("plugin", "update", Plugin);
+        Assert.Equal(1, exit);
+        Assert.Contains("Failed to initialize plugin", output);
     }
 
     [Fact]
