@@ -459,7 +459,7 @@ public class FileCopyEngine : ICopyEngine
     }
 
     /// <summary>Removes the empty folders of a tree, deepest first, and the root once it is empty.</summary>
-    private static void RemoveEmptyDirectories(string root)
+    public static void RemoveEmptyDirectories(string root)
     {
         foreach (var dir in FileSystemWalker.EnumerateDirectories(root).OrderByDescending(d => d.Length).Append(root))
         {

@@ -429,10 +429,8 @@ public class SchemeTransferService
     {
         if (File.GetAttributes(path).HasFlag(FileAttributes.Directory))
         {
-            var tree = WalkLocalAll(path, filter).ToList();
-            foreach (var (full, _, _) in tree.Where(e => !e.IsDir)) File.Delete(full);
-            foreach (var dir in tree.Where(e => e.IsDir).Select(e => e.Full).Reverse().Append(path))
-                if (!Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
+            foreach (var (full, _) in WalkLocalFiles(path, filter).ToList()) File.Delete(full);
+            KopioRapido.Core.FileCopyEngine.RemoveEmptyDirectories(path);
         }
         else
             File.Delete(path);
@@ -440,16 +438,19 @@ public class SchemeTransferService
 
     /// <summary>
     /// Deletes the moved files of a remote tree, then each of its folders left empty, deepest
-    /// first; files the filter excluded stay.
+    /// first; files the filter excluded stay. True when the folder itself was deleted.
     /// </summary>
-    private static async Task DeleteMovedRemoteAsync(ISchemeTransport t, string dir, ISet<string> moved)
+    private static async Task<bool> DeleteMovedRemoteAsync(ISchemeTransport t, string dir, ISet<string> moved)
     {
+        var kept = false;
         foreach (var e in await t.ListAsync(dir))
         {
-            if (e.Kind == TransportEntryKind.Directory) await DeleteMovedRemoteAsync(t, e.Path, moved);
+            if (e.Kind == TransportEntryKind.Directory) kept |= !await DeleteMovedRemoteAsync(t, e.Path, moved);
             else if (moved.Contains(e.Path)) await t.DeleteAsync(e.Path, false);
+            else kept = true;
         }
-        if ((await t.ListAsync(dir)).Count == 0) await t.DeleteAsync(dir, false);
+        if (!kept) await t.DeleteAsync(dir, false);
+        return !kept;
     }
 
     // ------------------------------------------------------------------
