@@ -11,7 +11,7 @@ namespace KopioRapido.Plugins.Api;
 public interface IKopioRapidoPlugin
 {
     /// <summary>
-    /// Plugin metadata loaded from kopio-plugin.json.
+    /// Plugin metadata loaded from plugin.json.
     /// </summary>
     PluginInfo Info { get; }
 

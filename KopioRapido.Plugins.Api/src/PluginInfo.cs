@@ -1,7 +1,7 @@
 namespace KopioRapido.Plugins.Api;
 
 /// <summary>
-/// Plugin manifest, loaded from kopio-plugin.json.
+/// Plugin manifest, loaded from plugin.json.
 /// Added by the host at load time; plugins are encouraged not to modify this.
 /// </summary>
 public class PluginInfo
@@ -19,7 +19,7 @@ public class PluginInfo
     public string ApiVersion { get; set; } = "1.0.0";
 
     /// <summary>
-    /// Minimum kopio.rapido.plugins.api version this plugin requires to run.
+    /// Minimum KopioRapido.Plugins.Api version this plugin requires to run.
     /// Host will warn if this exceeds the host's ApiVersion.
     /// </summary>
     public string RequiredApiVersion { get; set; } = "1.0.0";

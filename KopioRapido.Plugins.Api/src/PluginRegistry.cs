@@ -1,7 +1,7 @@
 namespace KopioRapido.Plugins.Api;
 
 /// <summary>
-/// The @plugin-releases registry file (plugin-releases.json).
+/// The @plugin-releases registry file (registry.json).
 /// </summary>
 public class PluginRegistry
 {
