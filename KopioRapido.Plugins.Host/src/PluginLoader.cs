@@ -330,10 +330,10 @@ public class PluginAssemblyLoadContext : AssemblyLoadContext
     protected override Assembly? Load(AssemblyName assemblyName)
     {
         if (assemblyName.Name == typeof(IKopioRapidoPlugin).Assembly.GetName().Name) return null;
-        var sharedPath = Path.Combine(_pluginDirectory, $"{assemblyName.Name}.dll");
-        if (File.Exists(sharedPath))
+        var dependencyPath = Path.Combine(_pluginDirectory, $"{assemblyName.Name}.dll");
+        if (File.Exists(dependencyPath))
         {
-            return LoadFromAssemblyPath(sharedPath);
+            return LoadFromAssemblyPath(dependencyPath);
         }
         return null;
     }

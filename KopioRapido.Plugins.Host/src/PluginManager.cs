@@ -230,8 +230,7 @@ public class PluginManager : IDisposable
                 continue;
             }
 
-            var pinnedVersion = info.PinnedVersion;
-            results[pluginName] = await _registryClient.CheckForUpdateAsync(pluginName, info.Version, pinnedVersion);
+            results[pluginName] = await _registryClient.CheckForUpdateAsync(pluginName, info.Version, info.PinnedVersion);
         }
 
         return results;
