@@ -25,8 +25,8 @@ public static class SerilogConsole
 
 internal class ServiceProviderTypeRegistrar : ITypeRegistrar
 {
-	private readonly IServiceProvider _p;
-	public ServiceProviderTypeRegistrar(IServiceProvider p) { _p = p; }
+	private readonly IServiceProvider _provider;
+	public ServiceProviderTypeRegistrar(IServiceProvider provider) { _provider = provider; }
 	/// <summary>
 	/// Registrations are ignored: every type is resolved from the already built provider passed in,
 	/// so Spectre's own registrations never reach it.
@@ -34,13 +34,13 @@ internal class ServiceProviderTypeRegistrar : ITypeRegistrar
 	public void Register(Type service, Type implementation) { }
 	public void RegisterInstance(Type service, object implementation) { }
 	public void RegisterLazy(Type service, Func<object> factory) { }
-	public ITypeResolver Build() => new ServiceProviderTypeResolver(_p);
+	public ITypeResolver Build() => new ServiceProviderTypeResolver(_provider);
 }
 
 internal class ServiceProviderTypeResolver : ITypeResolver
 {
-	private readonly IServiceProvider _p;
-	public ServiceProviderTypeResolver(IServiceProvider p) { _p = p; }
+	private readonly IServiceProvider _provider;
+	public ServiceProviderTypeResolver(IServiceProvider provider) { _provider = provider; }
 	public object? Resolve(Type? type)
 	{
 		// Spectre may ask for a null type; returning null lets it fall back to its own handling.
@@ -52,7 +52,7 @@ internal class ServiceProviderTypeResolver : ITypeResolver
 		{
 			return Activator.CreateInstance(type);
 		}
-		var service = _p.GetService(type);
+		var service = _provider.GetService(type);
 		if (service != null) return service;
 
 		// Fewest-parameter public constructor first; types with no public constructor fall through
@@ -70,7 +70,7 @@ internal class ServiceProviderTypeResolver : ITypeResolver
 			// dependency abandons the constructor path.
 			for (int i = 0; i < dependencies.Length; i++)
 			{
-				args[i] = _p.GetService(dependencies[i].ParameterType);
+				args[i] = _provider.GetService(dependencies[i].ParameterType);
 				if (args[i] == null && dependencies[i].ParameterType.IsValueType)
 				{
 					args[i] = Activator.CreateInstance(dependencies[i].ParameterType);
@@ -279,8 +279,7 @@ class Program
 					config.ValidateExamples();
 				});
 
-				var invokeArgs = args;
-				var result = await app.RunAsync(invokeArgs);
+				var result = await app.RunAsync(args);
 
 				// Recorded only after RunAsync returns; if it throws, the command is not recorded
 				// but telemetry is still flushed below.

@@ -87,22 +87,22 @@ public class PluginUpdateCommand : PluginBaseCommand<PluginUpdateSettings>
 
         AnsiConsole.MarkupLine($"[blue]Updating plugin '{settings.Name}' {installedPlugin.Version} -> latest...[/]");
         
-        var rp = await PluginManager.UpdatePluginAsync(settings.Name, installedPlugin.Version);
+        var updateResult = await PluginManager.UpdatePluginAsync(settings.Name, installedPlugin.Version);
         // IsSuccess is tested before IsUpToDate, so a result that is neither gives the failure
         // message and exit code 1.
-        if (rp.IsSuccess)
+        if (updateResult.IsSuccess)
         {
-            AnsiConsole.MarkupLine($"[green]✓ Plugin '{settings.Name}' updated to v{rp.ToVersion}[/]");
+            AnsiConsole.MarkupLine($"[green]✓ Plugin '{settings.Name}' updated to v{updateResult.ToVersion}[/]");
             return 0;
         }
-        else if (rp.IsUpToDate)
+        else if (updateResult.IsUpToDate)
         {
             AnsiConsole.MarkupLine($"[green]✓ Plugin '{settings.Name}' is already up to date.[/]");
             return 0;
         }
         else
         {
-            AnsiConsole.MarkupLine($"[red]✗ Failed to update plugin: {rp.ErrorMessage}[/]");
+            AnsiConsole.MarkupLine($"[red]✗ Failed to update plugin: {updateResult.ErrorMessage}[/]");
             return 1;
         }
     }
