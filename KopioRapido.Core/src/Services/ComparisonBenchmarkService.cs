@@ -26,11 +26,21 @@ public class ComparisonBenchmarkService
     /// </summary>
     private static int ProbeRunsPerScenario()
     {
-        try { var pb = Path.Combine(Path.GetTempPath(), "kp-bench-probe-" + Guid.NewGuid().ToString("N") + ".tmp");
-            var pd = new byte[32*1024*1024]; var sw = Stopwatch.StartNew();
-            using (var fs = File.Create(pb, 1024*1024)) { fs.Write(pd, 0, pd.Length); fs.Flush(true); }
-            sw.Stop(); File.Delete(pb); double mb= pd.Length/1048576.0; return mb/sw.Elapsed.TotalSeconds < 200 ? 3 : 5; } catch { return 5; }
-    } private readonly Random _random = new();
+        try
+        {
+            var probePath = Path.Combine(Path.GetTempPath(), "kp-bench-probe-" + Guid.NewGuid().ToString("N") + ".tmp");
+            var probeData = new byte[32 * 1024 * 1024];
+            var sw = Stopwatch.StartNew();
+            using (var fs = File.Create(probePath, 1024 * 1024)) { fs.Write(probeData, 0, probeData.Length); fs.Flush(true); }
+            sw.Stop();
+            File.Delete(probePath);
+            double mb = probeData.Length / 1048576.0;
+            return mb / sw.Elapsed.TotalSeconds < 200 ? 3 : RunsPerScenario;
+        }
+        catch { return RunsPerScenario; }
+    }
+
+    private readonly Random _random = new();
     /// <summary>
     /// This initializer runs during construction of every instance, before the constructor body, so
     /// each new service pays for one probe write.
@@ -340,14 +350,14 @@ public class ComparisonBenchmarkService
         try
         {
             var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var dHome = Path.Combine(userProfile, ".kp-bench-vol");
-            if (!Directory.Exists(dHome))
-                Directory.CreateDirectory(dHome);
+            var benchVolumeDir = Path.Combine(userProfile, ".kp-bench-vol");
+            if (!Directory.Exists(benchVolumeDir))
+                Directory.CreateDirectory(benchVolumeDir);
 
             // Probe if it is the same volume by renaming a small dir.
             var probeSrc = Path.Combine(workingDir, "vol-probe-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(probeSrc);
-            var probeDst = Path.Combine(dHome, "probe-" + Guid.NewGuid().ToString("N"));
+            var probeDst = Path.Combine(benchVolumeDir, "probe-" + Guid.NewGuid().ToString("N"));
             try
             {
                 Directory.Move(probeSrc, probeDst);
@@ -357,7 +367,7 @@ public class ComparisonBenchmarkService
             }
             catch (IOException)
             {
-                return dHome; // cross-volume confirmed
+                return benchVolumeDir; // cross-volume confirmed
             }
             finally
             {
@@ -373,8 +383,8 @@ public class ComparisonBenchmarkService
     {
         // The probe directory is created under sourceDir, so the volume test reflects where the
         // fixtures actually live.
-        var vol2 = TryGetOtherVolumeRoot(sourceDir);
-        if (vol2 == null)
+        var otherVolumeRoot = TryGetOtherVolumeRoot(sourceDir);
+        if (otherVolumeRoot == null)
             return new ComparisonResult
             {
                 Scenario = "Move Cross-Volume (copy+delete)", Description = "No second volume available — skipped",
@@ -387,8 +397,8 @@ public class ComparisonBenchmarkService
         var srcMv = Path.Combine(sourceDir, "xvol_mv");
         
         // Unique per-run destinations so a directory left over from an earlier run cannot collide.
-        var dstKp = Path.Combine(vol2, "xvol_kp-" + Guid.NewGuid().ToString("N"));
-        var dstMv = Path.Combine(vol2, "xvol_mv-" + Guid.NewGuid().ToString("N"));
+        var dstKp = Path.Combine(otherVolumeRoot, "xvol_kp-" + Guid.NewGuid().ToString("N"));
+        var dstMv = Path.Combine(otherVolumeRoot, "xvol_mv-" + Guid.NewGuid().ToString("N"));
 
         try
         {
@@ -397,20 +407,20 @@ public class ComparisonBenchmarkService
         await CreateManySmallFilesAsync(srcMv, 200, 262_144);
         FlushPageCache();
 
-        var sK = await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct); var sP = sK.Item4;
+        var strategy = (await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct)).Item4;
         var sw = Stopwatch.StartNew();
-        var op = await _copyEngine.MoveAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: sP);
+        var op = await _copyEngine.MoveAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: strategy);
         sw.Stop();
         // A failed move records 0 seconds, which gives 0 MB/s and Success false in the result
         // below.
         double kpSeconds = op.Status == CopyStatus.Completed ? sw.Elapsed.TotalSeconds : 0;
         FlushPageCache();
 
-        var sw2 = Stopwatch.StartNew();
+        var nativeStopwatch = Stopwatch.StartNew();
         var mvOk = await RunNativeMoveAsync(srcMv, dstMv, ct);
-        sw2.Stop();
+        nativeStopwatch.Stop();
         // A failed native run records 0 seconds, as a failed Kopio run does.
-        double mvSeconds = mvOk ? sw2.Elapsed.TotalSeconds : 0;
+        double mvSeconds = mvOk ? nativeStopwatch.Elapsed.TotalSeconds : 0;
 
         long total = 200L * 262_144;
         var kp = new BenchmarkResult { ScenarioName = "Move Cross-Volume", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 200, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
@@ -419,8 +429,8 @@ public class ComparisonBenchmarkService
         // winner, when either tool failed. The 0.0001 s floor avoids division by zero. For example,
         // mv taking 2.0 s against Kopio's 0.5 s gives 4.0, and anything above 1.1 names KopioRapido
         // the winner.
-        double xsp = mvSeconds > 0 && kpSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Move Cross-Volume (copy+delete)", Description = $"Cross-volume move of {200} x {FormatBytes(262_144)}", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = xsp, Winner = xsp == 0 ? "N/A" : xsp > 1.1 ? "KopioRapido" : xsp < 0.9 ? "mv" : "Tie", Analysis = "Both tools copy then delete across filesystems; kp's copy engine + delete phase vs mv." };
+        double speedup = mvSeconds > 0 && kpSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Move Cross-Volume (copy+delete)", Description = $"Cross-volume move of 200 x {FormatBytes(262_144)}", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = speedup, Winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? "mv" : "Tie", Analysis = "Both tools copy then delete across filesystems; kp's copy engine + delete phase vs mv." };
         }
         finally
         {
@@ -452,25 +462,25 @@ public class ComparisonBenchmarkService
         }
         FlushPageCache();
 
-        var sK = await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(aKp, bKp, ct); var sP = sK.Item4;
+        var strategy = (await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(aKp, bKp, ct)).Item4;
         var sw = Stopwatch.StartNew();
-        var op = await _copyEngine.BiDirectionalSyncAsync(aKp, bKp, credential: null, cancellationToken: ct, strategy: sP);
+        var op = await _copyEngine.BiDirectionalSyncAsync(aKp, bKp, credential: null, cancellationToken: ct, strategy: strategy);
         sw.Stop();
         double kpSeconds = op.Status == CopyStatus.Completed ? sw.Elapsed.TotalSeconds : 0;
         FlushPageCache();
 
-        var sw2 = Stopwatch.StartNew();
+        var nativeStopwatch = Stopwatch.StartNew();
         var rsOk = await RunNativeBidirectionalAsync(aRs, bRs, ct);
-        sw2.Stop();
-        double rsSeconds = rsOk ? sw2.Elapsed.TotalSeconds : 0;
+        nativeStopwatch.Stop();
+        double rsSeconds = rsOk ? nativeStopwatch.Elapsed.TotalSeconds : 0;
 
         // 1100 files of 64 KiB each is 70.4 MiB. The scenario's throughput is computed against
         // this fixed figure, not against bytes actually transferred.
-        long total = (long)1100 * 65536;
+        long total = 1100L * 65536;
         var kp = new BenchmarkResult { ScenarioName = "Bidirectional", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 1_100, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
         var native = new NativeCopyRunner.NativeCopyResult("rsync x2", "rsync -a (both directions)", rsSeconds, total, 1_100, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, rsOk);
-        double spb = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Bidirectional (merge)", Description = $"{SmallFileCount} shared + {SmallFileCount/10} one-sided files merged", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = spb, Winner = spb == 0 ? "N/A" : spb > 1.1 ? "KopioRapido" : spb < 0.9 ? "rsync" : "Tie", Analysis = "kp merges both directions in one pass; rsync needs two." };
+        double speedup = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Bidirectional (merge)", Description = $"{SmallFileCount} shared + {SmallFileCount/10} one-sided files merged", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = speedup, Winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? "rsync" : "Tie", Analysis = "kp merges both directions in one pass; rsync needs two." };
     }
 
     private async Task<ComparisonResult> RunSyncDeltaComparisonAsync(
@@ -490,25 +500,25 @@ public class ComparisonBenchmarkService
         }
         FlushPageCache();
 
-        var sK = await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct); var sP = sK.Item4;
+        var strategy = (await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct)).Item4;
         var sw = Stopwatch.StartNew();
-        var op = await _copyEngine.SyncAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: sP);
+        var op = await _copyEngine.SyncAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: strategy);
         sw.Stop();
         double kpSeconds = op.Status == CopyStatus.Completed ? sw.Elapsed.TotalSeconds : 0;
         FlushPageCache();
 
-        var sw2 = Stopwatch.StartNew();
+        var nativeStopwatch = Stopwatch.StartNew();
         var rsOk = await RunNativeSyncAsync(srcRs, dstRs, ct);
-        sw2.Stop();
-        double rsSeconds = rsOk ? sw2.Elapsed.TotalSeconds : 0;
+        nativeStopwatch.Stop();
+        double rsSeconds = rsOk ? nativeStopwatch.Elapsed.TotalSeconds : 0;
 
         // Throughput counts only the 10 changed files (640 KiB); the unchanged files count as
         // skipped work.
-        long total = (long)10 * 65536;
-        var kp2 = new BenchmarkResult { ScenarioName = "Sync Delta", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 10, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
+        long total = 10L * 65536;
+        var kp = new BenchmarkResult { ScenarioName = "Sync Delta", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 10, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
         var native = new NativeCopyRunner.NativeCopyResult("rsync", "rsync -a --update", rsSeconds, total, 10, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, rsOk);
-        double sp = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = $"Sync Delta (10/{SmallFileCount} changed)", Description = $"{SmallFileCount} files, {10} changed — delta transfer", KopioRapidoResult = kp2, NativeResult = native, SpeedupFactor = sp, Winner = sp == 0 ? "N/A" : sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "rsync" : "Tie", Analysis = "Both tools skip identical files by size+mtime; delta transfer speed." };
+        double speedup = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = $"Sync Delta (10/{SmallFileCount} changed)", Description = $"{SmallFileCount} files, 10 changed — delta transfer", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = speedup, Winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? "rsync" : "Tie", Analysis = "Both tools skip identical files by size+mtime; delta transfer speed." };
     }
 
     private async Task<ComparisonResult> RunMirrorDeleteComparisonAsync(
@@ -524,25 +534,25 @@ public class ComparisonBenchmarkService
             await CreateManySmallFilesAsync(d, SmallFileCount + 200, 65536);   // 200 extra dest-only
         FlushPageCache();
 
-        var sK = await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct); var sP = sK.Item4;
+        var strategy = (await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct)).Item4;
         var sw = Stopwatch.StartNew();
-        var op = await _copyEngine.MirrorAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: sP);
+        var op = await _copyEngine.MirrorAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: strategy);
         sw.Stop();
         double kpSeconds = op.Status == CopyStatus.Completed ? sw.Elapsed.TotalSeconds : 0;
         FlushPageCache();
 
-        var sw2 = Stopwatch.StartNew();
+        var nativeStopwatch = Stopwatch.StartNew();
         var rsOk = await RunNativeMirrorAsync(srcRs, dstRs, ct);
-        sw2.Stop();
-        double rsSeconds = rsOk ? sw2.Elapsed.TotalSeconds : 0;
+        nativeStopwatch.Stop();
+        double rsSeconds = rsOk ? nativeStopwatch.Elapsed.TotalSeconds : 0;
 
         // The byte total counts the 1000 source files; deleting the 200 extras adds time but no
         // bytes.
         long total = (long)SmallFileCount * 65536;
         var kp = new BenchmarkResult { ScenarioName = "Mirror Delete", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = SmallFileCount, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
         var native = new NativeCopyRunner.NativeCopyResult("rsync", "rsync -a --delete", rsSeconds, total, SmallFileCount, rsSeconds > 0 ? (total / 1048576.0) / rsSeconds : 0, rsOk);
-        double sp = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Mirror (with deletes)", Description = $"{SmallFileCount} files synced + 200 dest-only files deleted", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = sp, Winner = sp == 0 ? "N/A" : sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "rsync" : "Tie", Analysis = "Exact mirror incl. deleting destination extras." };
+        double speedup = rsSeconds > 0 && kpSeconds > 0 ? rsSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Mirror (with deletes)", Description = $"{SmallFileCount} files synced + 200 dest-only files deleted", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = speedup, Winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? "rsync" : "Tie", Analysis = "Exact mirror incl. deleting destination extras." };
     }
 
     private async Task<ComparisonResult> RunMoveComparisonAsync(
@@ -559,23 +569,23 @@ public class ComparisonBenchmarkService
         await _copyEngine.MoveAsync(warmSrc, warmDst, credential: null, cancellationToken: ct);
         FlushPageCache();
 
-        var sKm = await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct); var sP = sKm.Item4;
+        var strategy = (await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(srcKp, dstKp, ct)).Item4;
         var sw = Stopwatch.StartNew();
-        var op = await _copyEngine.MoveAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: sP);
+        var op = await _copyEngine.MoveAsync(srcKp, dstKp, credential: null, cancellationToken: ct, strategy: strategy);
         sw.Stop();
         double kpSeconds = op.Status == CopyStatus.Completed ? sw.Elapsed.TotalSeconds : 0;
         FlushPageCache();
 
-        var sw2 = Stopwatch.StartNew();
+        var nativeStopwatch = Stopwatch.StartNew();
         var mvOk = await RunNativeMoveAsync(srcMv, dstMv, ct);
-        sw2.Stop();
-        double mvSeconds = mvOk ? sw2.Elapsed.TotalSeconds : 0;
+        nativeStopwatch.Stop();
+        double mvSeconds = mvOk ? nativeStopwatch.Elapsed.TotalSeconds : 0;
 
-        long total = (long)200 * 262_144;
+        long total = 200L * 262_144;
         var kp = new BenchmarkResult { ScenarioName = "Move (same-volume)", DurationSeconds = kpSeconds, TotalBytes = total, TotalFiles = 200, ThroughputMBps = kpSeconds > 0 ? (total / 1048576.0) / kpSeconds : 0, Success = op.Status == CopyStatus.Completed };
         var native = new NativeCopyRunner.NativeCopyResult("mv", "mv", mvSeconds, total, 200, mvSeconds > 0 ? (total / 1048576.0) / mvSeconds : 0, mvOk);
-        double sp = mvSeconds > 0 && kpSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
-        return new ComparisonResult { Scenario = "Move Directory (rename)", Description = $"Same-volume move of {200} x {FormatBytes(262_144)} (rename fast path)", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = sp, Winner = sp == 0 ? "N/A" : sp > 1.1 ? "KopioRapido" : sp < 0.9 ? "mv" : "Tie", Analysis = "Both tools rename atomically on the same volume; parity is expected." };
+        double speedup = mvSeconds > 0 && kpSeconds > 0 ? mvSeconds / Math.Max(kpSeconds, 0.0001) : 0;
+        return new ComparisonResult { Scenario = "Move Directory (rename)", Description = $"Same-volume move of 200 x {FormatBytes(262_144)} (rename fast path)", KopioRapidoResult = kp, NativeResult = native, SpeedupFactor = speedup, Winner = speedup == 0 ? "N/A" : speedup > 1.1 ? "KopioRapido" : speedup < 0.9 ? "mv" : "Tie", Analysis = "Both tools rename atomically on the same volume; parity is expected." };
     }
 
     // ════════════════════ Copy-on-Write Benchmark ════════════════════
@@ -796,11 +806,11 @@ public class ComparisonBenchmarkService
     private async Task<BenchmarkResult> RunKopioCopyAsync(string scenarioName, string source, string dest, CancellationToken ct, bool parallel = false)
     {
         // Let the intelligence engine pick the strategy; fall back to a fixed one if analysis fails.
-        TransferStrategy strat;
-        try { var _r = await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(source, dest, ct); strat = _r.Item4; }
-        catch { strat = parallel ? TransferStrategy.ParallelModerate("Benchmark - Parallel fallback")
+        TransferStrategy strategy;
+        try { strategy = (await _intelligenceEngine.AnalyzeAndSelectStrategyAsync(source, dest, ct)).Item4; }
+        catch { strategy = parallel ? TransferStrategy.ParallelModerate("Benchmark - Parallel fallback")
                                  : TransferStrategy.Sequential("Benchmark - Sequential fallback"); }
-        return await RunKopioCopyWithStrategyAsync(scenarioName, source, dest, strat, ct);
+        return await RunKopioCopyWithStrategyAsync(scenarioName, source, dest, strategy, ct);
     }
 
     private async Task<BenchmarkResult> RunKopioCopyWithStrategyAsync(string scenarioName, string source, string dest,
@@ -1084,13 +1094,13 @@ public class ComparisonBenchmarkService
 
         foreach (var result in summary.Results)
         {
-            var koResult = result.KopioRapidoResult.Success ?
+            var kopioResult = result.KopioRapidoResult.Success ?
                 $"{result.KopioRapidoResult.ThroughputMBps:F1} MB/s" : "Failed";
             var nativeResult = result.NativeResult?.Success == true ?
                 $"{result.NativeResult.ThroughputMBps:F1} MB/s" : "N/A";
             var speedup = result.SpeedupFactor > 0 ? $"{result.SpeedupFactor:F2}x" : "N/A";
 
-            md.AppendLine($"| {result.Scenario} | {koResult} | {nativeResult} | {speedup} | {result.Winner} |");
+            md.AppendLine($"| {result.Scenario} | {kopioResult} | {nativeResult} | {speedup} | {result.Winner} |");
         }
 
         md.AppendLine();
