@@ -95,15 +95,15 @@ namespace KopioRapido.Core
             if (bytes < 0) return "Unknown";
             string[] suffix = { "B", "KB", "MB", "GB", "TB" };
             int i = 0;
-            double dblSByte = bytes;
+            double size = bytes;
             // Divides by 1024 until the value is under 1024 or the suffix reaches TB: 1536 gives
             // "1.50 KB", while 2048 TB stays "2048.00 TB".
-            while (dblSByte >= 1024 && i < suffix.Length - 1)
+            while (size >= 1024 && i < suffix.Length - 1)
             {
-                dblSByte /= 1024;
+                size /= 1024;
                 i++;
             }
-            return $"{dblSByte:F2} {suffix[i]}";
+            return $"{size:F2} {suffix[i]}";
         }
 
         /// <summary>

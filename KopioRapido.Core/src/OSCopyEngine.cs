@@ -139,7 +139,7 @@ namespace KopioRapido.Core
             // returns false before any folder is created.
             if (operation.Filter?.SkipJunkFiles ?? true)
             {
-                if (allFilesCheck.Any(f => FileCopyEngine_IsJunk(Path.GetFileName(f))))
+                if (allFilesCheck.Any(f => IsJunkFile(Path.GetFileName(f))))
                 {
                     return false;
                 }
@@ -200,10 +200,9 @@ namespace KopioRapido.Core
                 int reportCadence = 0;
 
                 // Update progress and counters for all copied files
-                foreach (var file in files)
+                foreach (var sourceFile in files)
                 {
-                    var rel = Path.GetRelativePath(sourceDir, file);
-                    var sourceFile = file;
+                    var rel = Path.GetRelativePath(sourceDir, sourceFile);
                     var destFile = Path.Combine(destDir, rel);
                     var fileName = Path.GetFileName(sourceFile);
                     // Sizes are read again from the source files after the command has finished,
@@ -350,23 +349,18 @@ namespace KopioRapido.Core
 
             using var process = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Failed to start process: " + command);
 
-            Task<string>? outputTask = null;
-            Task<string>? errorTask = null;
-            string output;
-            string error;
-
             // Both pipes are drained concurrently before the wait. Waiting first could block
             // forever once the child fills a pipe buffer that nobody reads.
-            outputTask = process.StandardOutput.ReadToEndAsync();
-            errorTask = process.StandardError.ReadToEndAsync();
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            var errorTask = process.StandardError.ReadToEndAsync();
 
             // On cancellation the command is killed before the exception goes on, so it does not
             // keep copying after the caller has given up.
             try { await process.WaitForExitAsync(cancellationToken); }
             catch (OperationCanceledException) { process.Kill(entireProcessTree: true); throw; }
 
-            output = await outputTask;
-            error = await errorTask;
+            var output = await outputTask;
+            var error = await errorTask;
 
             // Output is logged only for a non-zero exit under the fixed id "os-copy", because no
             // operation id reaches this method; a successful run leaves no log even if it wrote to
@@ -409,7 +403,7 @@ namespace KopioRapido.Core
             return fileName == ".DS_Store" || fileName == "Thumbs.db" || fileName == "desktop.ini";
         }
 
-        private static bool FileCopyEngine_IsJunk(string fileName)
+        private static bool IsJunkFile(string fileName)
         {
             // Invariant lowercasing makes ".DS_Store", "THUMBS.DB" and "Desktop.INI" all match.
             // Any name starting with "._", such as "._photo.jpg", also counts as junk.

@@ -31,8 +31,8 @@ public static class ConfigPaths
             return roaming;
         }
 
-        var userDataHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // Reached only when the platform reports no application data folder.
-        return Path.Combine(userDataHome, ".config");
+        return Path.Combine(userProfile, ".config");
     }
 }

@@ -156,8 +156,7 @@ public class TransferFilter
                     // Check prefix matches path start
                     if (GlobMatch(prefix + "/", t)) return true;
                     // Check: prefix + "/**" + suffix
-                    var mided = prefix + "/*" + suffix;
-                    if (SimpleGlobMatch(mided, t)) return true;
+                    if (SimpleGlobMatch(prefix + "/*" + suffix, t)) return true;
                     // Also check: suffix anywhere below the prefix folder
                     return GlobMatch(suffix, t) && GlobMatch(prefix + "/**", t);
                 }

@@ -42,13 +42,12 @@ namespace KopioRapido.Core.Data.Repositories
         /// </summary>
         public async Task<int> InsertRangeAsync(IEnumerable<CompletedFileEntity> entities)
         {
-            var conn = _db;
             int count = 0;
             foreach (var entity in entities)
             {
                 // INSERT OR IGNORE relies on the unique index over (OperationId, RelativePath), so
                 // a duplicate path is skipped without an error.
-                await conn.ExecuteAsync(@"
+                await _db.ExecuteAsync(@"
                     INSERT OR IGNORE INTO CompletedFiles (OperationId, RelativePath, FileSize, LastModified, CompletedAt)
                     VALUES (@Op, @Path, @Size, @Last, @Done);",
                     entity.OperationId, entity.RelativePath, entity.FileSize, entity.LastModified, entity.CompletedAt)
